@@ -46,7 +46,6 @@ namespace Torritix.Obviria.Scheduler
             _scheduledEvents = new List<IScheduledEvent>();
 
             _eventStore = new EventStoreXml(data_path);
-            _scheduledEvents = _eventStore.LoadOrCreate();
             // A write from any process, including this one, replaces the in-memory list wholesale;
             // references handed out earlier become stale.
             _eventStore.DataModified += (sender, e) =>
@@ -61,6 +60,9 @@ namespace Torritix.Obviria.Scheduler
                     EventChanged(sender, e);
                 }
             };
+            // Loaded after subscribing: creating the file notifies the watcher, which stops for good
+            // when it finds no handler.
+            _scheduledEvents = _eventStore.LoadOrCreate();
 
             // The timer is created but not started; only the instance that wins the named mutex in
             // Start runs it.
@@ -373,7 +375,7 @@ namespace Torritix.Obviria.Scheduler
                         existingEvent.TimeOfDay = pTime;
                         // Re-registering resets CreatedTime and clears LastTriggeredTime, so the
                         // schedule restarts from now. Every-N-days counting also starts over from
-                        // this moment.
+                        // this day.
                         existingEvent.CreatedTime = time;
                         existingEvent.LastTriggeredTime = null;
                     }
@@ -606,9 +608,9 @@ namespace Torritix.Obviria.Scheduler
             }
             else //EveryNumberOfDays
             {
-                // Counts from the CreatedTime instant, not its date. Created at 10:00 on day 0,
-                // midnight of day 3 gives 2 days, not 3.
-                int dayCountFromToday = (todayMidnight - evt.CreatedTime).Days;
+                // Counts whole days from the CreatedTime's date. Created at 10:00 on day 0, midnight
+                // of day 3 gives 3 days.
+                int dayCountFromToday = (todayMidnight - evt.CreatedTime.Date).Days;
                 // Division by zero is not possible here because registration rejects intervals of
                 // 0 or less.
                 int intervalRest = dayCountFromToday % (int)evt.DayInterval;
