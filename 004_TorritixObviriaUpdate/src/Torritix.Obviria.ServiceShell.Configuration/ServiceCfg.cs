@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Torritix.Obviria.Configuration;
 
 namespace Torritix.Obviria.ServiceShell.Configuration
@@ -9,6 +10,14 @@ namespace Torritix.Obviria.ServiceShell.Configuration
     public static class ServiceCfg
     {
         public static ConfigValue<bool> DisableProxyCheck { get; set { field.Value = value; } } = new ConfigValue<bool>(false);
+
+        /// <summary>
+        /// The engine's activity log file (UTF-16 XML), where apply writes an entry per update and
+        /// the update history is read from. Default: Torritix/RALTARIO/ActivityLog.xml in the
+        /// user's local application data, the command-line program's default settings folder.
+        /// </summary>
+        public static ConfigValue<string> ActivityLogPathName { get; set { field.Value = value; } } = new ConfigValue<string>(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Torritix", "RALTARIO", "ActivityLog.xml"));
 
         public static class DemoMode
         {

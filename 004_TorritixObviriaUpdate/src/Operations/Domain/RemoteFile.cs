@@ -67,10 +67,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
             _Logger.Debug($"Downloading [{remote}] to [{local}]. NoProgressTimeout [{transferManager.NoProgressTimeout}] MinimumRetryDelay [{transferManager.MinimumRetryDelay}]");
 
             transferManager.Start();
-            // The loop ends only on Completed, Cancelled or Paused; any other status, including an
-            // error state, keeps it polling until the transfer manager moves to one of those
-            // three.
+            // The loop ends on Completed, Failed, Cancelled or Paused.
             while (transferManager.TransferStatus != TransferOperationStatus.Completed &&
+                   transferManager.TransferStatus != TransferOperationStatus.Failed &&
                    transferManager.TransferStatus != TransferOperationStatus.Cancelled &&
                    transferManager.TransferStatus != TransferOperationStatus.Paused)
             {
@@ -96,7 +95,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
             {
                 _Logger.Debug(transferManager.Exception);
             }
-            // Only Completed counts as success; Cancelled and Paused both return false.
+            // Only Completed counts as success; Failed, Cancelled and Paused return false.
             if (transferManager.TransferStatus == TransferOperationStatus.Completed)
             {
                 _Logger.Debug($"Download complete.");
