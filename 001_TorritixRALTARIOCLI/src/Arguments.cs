@@ -1296,9 +1296,9 @@ namespace Torritix.RALTARIO.CLI
 
         private static bool ContainsUnacceptableConfigureOptions(CommandInfo command, List<string> supportedCommandoptions, string opt)
         {
-            // Dashes are removed so the names can be compared with the option constants, for
-            // example "-locksettings" becomes "locksettings".
-            var inputOptions = command.CommandOption.Keys.Select(i => i.Replace("-", string.Empty)).ToList();
+            // Dashes are removed and the case lowered so the names can be compared with the
+            // option constants, for example "-lockSettings" becomes "locksettings".
+            var inputOptions = command.CommandOption.Keys.Select(i => i.Replace("-", string.Empty).ToLowerInvariant()).ToList();
             
             // Settings options are checked before schedule options; when a settings option is
             // present the schedule rule is not applied.

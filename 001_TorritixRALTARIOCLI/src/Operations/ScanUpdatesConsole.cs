@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Torritix.App.Core;
+using ServiceAccessor = Torritix.App.Core.ServiceAccessor;
 using cfg = Torritix.App.Core.Configuration;
 using Torritix.Obviria.Update;
 using Torritix.Obviria.Update.Client;
@@ -138,7 +139,7 @@ namespace Torritix.RALTARIO.CLI.Operations
                     }
                            // The service is polled once more after the wait loop, so the scan
                            // starts only if it is still free at this point; if it became busy
-                           // again nothing is logged, IsRunning stays true and Run keeps waiting.
+                           // again the check starts over and waits again.
                            if (_updateCliModel.CheckIfServiceBusy(false) == false)
                             {
                                 CliLog.LogInfo("Checking for updates...", false, true);
@@ -156,6 +157,10 @@ namespace Torritix.RALTARIO.CLI.Operations
                                     Program.ReturnCode = ReturnCodes.UnsupportedModelError;
                                     IsRunning = false;
                                 }
+                            }
+                           else
+                            {
+                                CheckForUpdates();
                             }
 
                 }
