@@ -53,7 +53,7 @@ namespace Torritix.Obviria.Update
         /// <param name="logFormat">Inputs weither to include large log entrys in their completeness, or to leave them out.</param>
         /// <param name="packageType">Inputs package (update) type (COTS or Urgent) to filter search (optional)</param>
         /// <returns>Returns a System.IO.Stream object that contains the appropriately built contents.</returns>
-        public Stream ActivityLogGetStream(string activityLogPathName, string applicationName, TimeRange timeRange, Language language, LogFormat logFormat = LogFormat.Partial, PackageType packageType = PackageType.All)
+        public Stream ActivityLogGetStream(string activityLogPathName, string applicationName, TimeRange timeRange, Language language, LogFormat logFormat = LogFormat.Info, PackageType packageType = PackageType.System)
         {
             // Validates before any state is set, so a bad call leaves the previous filter fields
             // unchanged.
@@ -119,12 +119,10 @@ namespace Torritix.Obviria.Update
                 DateTime entryTimeStamp = DateTime.Parse(logEntryElement.Element("timestamp").Value);
 
                 // We are going to assume that log entry timestamps from the activity log are local time.
-                // Convert log entry timestamps to UTC time if they are local time.
-                if (entryTimeStamp.Kind == DateTimeKind.Local)
+                // Convert log entry timestamps to UTC time if they are local time; a timestamp with
+                // no zone marker parses as Unspecified, which ToUniversalTime takes as local.
+                if (entryTimeStamp.Kind != DateTimeKind.Utc)
                 {
-                    // Unspecified and Utc values are compared as they are. A timestamp with no
-                    // zone marker parses as Unspecified, so it is compared with the range without
-                    // conversion.
                     entryTimeStamp = entryTimeStamp.ToUniversalTime();
                 }
 
@@ -179,7 +177,7 @@ namespace Torritix.Obviria.Update
 
             // Create the ActivityLogStream, filtering the log entries with the
             // FilterForGetUpdateHistoryApi() call back function provided to the ActivityLogStream.
-            return (new ActivityLogStream(activityLogPathName, FilterForGetUpdateHistoryApi, Language.English, LogFormat.Partial, PackageType.All));
+            return (new ActivityLogStream(activityLogPathName, FilterForGetUpdateHistoryApi, Language.English, LogFormat.Info, PackageType.System));
         }
 
         // #####################################################

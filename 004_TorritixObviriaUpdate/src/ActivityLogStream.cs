@@ -288,8 +288,8 @@ namespace Torritix.Obviria.Update
                         (CopyToOutputBuffer(buffer, count, ref bufferCount, ref bufferIndex) || (_ProcessingState == ProcessingState.EndOfFile)))
                     {
                         _Logger.Debug(string.Format("Activity log stream read request: Returning count = {0}", bufferCount));
-                        // Returns as soon as the buffer is full, or at end of file with whatever
-                        // was copied, so a short count means the end.
+                        // Returns as soon as the buffer is full (up to an odd last byte), or at
+                        // end of file with whatever was copied.
                         return bufferCount;
                     }
 
@@ -395,9 +395,9 @@ namespace Torritix.Obviria.Update
                 int numCharToCopy = desiredNumBytes / _BytesPerCharacter;
                 _GetBytesHandler(_XmlStringBuilder.ToString(), 0, numCharToCopy, buffer, bufferIndex);
 
-                // Adds desiredNumBytes rather than the bytes actually written, so with UTF-16 and
-                // an odd count the returned count can be one more than was written.
-                bufferCount += desiredNumBytes;
+                // Adds the bytes actually written; with UTF-16 and an odd count the last byte of
+                // the buffer stays unused.
+                bufferCount += numCharToCopy * _BytesPerCharacter;
                 if (desiredNumBytes == curentNumBytes)
                 {
                     _XmlStringBuilder.Clear();

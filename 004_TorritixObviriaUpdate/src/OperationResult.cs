@@ -59,7 +59,8 @@ namespace Torritix.Obviria.Update
         public UpdateInstallStatus Status { get; private set; }
 
         /// <summary>
-        /// Why the update was skipped or failed; null when it was installed.
+        /// What happened, in a sentence: why the update was skipped or failed, or that it was
+        /// installed.
         /// </summary>
         public string Message { get; private set; }
     }

@@ -192,12 +192,9 @@ namespace Torritix.Obviria.Update
         //  update and save the value off to the json file
         public static bool RememberInstalledUpdate(string id, Boolean success, DateTime time)
         {
-            // An Id that already has any record, successful or not, is refused and false is
-            // returned, so each Id is recorded at most once through this method. The check takes
-            // the history lock separately before the write's lock, so two callers with the same Id
-            // can both pass it.
+            // Each call adds a record, so an Id can have several (a failed install, then a
+            // successful retry); GetLastestInstalRecord gives the latest.
             if (string.IsNullOrEmpty(id)) { throw new ArgumentException(); }
-            if (CheckIfUpdateLocked(id)) { return false; }
             try
             {
                 lock (_installedUpdatesLock)

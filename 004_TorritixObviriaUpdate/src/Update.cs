@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.Update.Operations;
 using Torritix.Obviria.Update.Operations.Common;
 using Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.Common.ICObjects;
@@ -18,6 +20,11 @@ namespace Torritix.Obviria.Update
     /// </summary>
     public class Update
     {
+        /// <summary>
+        /// The appname of the activity-log entries that apply writes.
+        /// </summary>
+        public const string ActivityLogApplicationName = "Obviria";
+
         private readonly OperationContainer _operationContainer = new OperationContainer();
 
         /// <summary>
@@ -38,6 +45,53 @@ namespace Torritix.Obviria.Update
         public Guid StartScan(string applicationName, string catalogLocation, ProxyInfo proxyInfo = null)
         {
             return _operationContainer.Start(new ScanOperation(applicationName, catalogLocation, proxyInfo));
+        }
+
+        /// <summary>
+        /// Starts installing the updates that a scan of the catalog finds, or those of them that
+        /// the selection picks (null: all). Prerequisites take the place of the updates that need
+        /// them, updates whose prerequisites are not among them are skipped, and the rest are
+        /// downloaded from the catalog's location, checked against the catalog's hash and run in
+        /// dependency order. Each result is written to the install history and to the activity log
+        /// (ServiceCfg.ActivityLogPathName). Progress stages: LoadingCatalog, CollectingInventory,
+        /// AnalyzingUpdates, then Downloading and Installing per update (ItemName, CurrentItem,
+        /// TotalItem). Throws InvalidOperationException while another operation runs.
+        /// </summary>
+        /// <param name="applicationName">The client; only it may cancel, and it is the entries' source.</param>
+        /// <param name="options">The download folder, BIOS password and BitLocker choice; null gives the defaults.</param>
+        /// <returns>The operation id, for GetApplyResult.</returns>
+        public Guid StartApply(string applicationName, string catalogLocation, Predicate<ComponentInfo> selection, ApplyOptions options, ProxyInfo proxyInfo = null)
+        {
+            return _operationContainer.Start(new ApplyOperation(applicationName, catalogLocation, selection, options, proxyInfo));
+        }
+
+        /// <summary>
+        /// The result of a completed apply: each update's status and message, and whether the
+        /// computer must restart. Null while it runs and when it faulted or was cancelled.
+        /// </summary>
+        public ApplyOperationResult GetApplyResult(Guid operationId)
+        {
+            return _operationContainer.GetResult(operationId) as ApplyOperationResult;
+        }
+
+        /// <summary>
+        /// The update history: a stream of the activity log (UTF-16 XML, a LogEntries root) with
+        /// the entries of the application that record a successful install. Throws
+        /// FileNotFoundException while the activity log does not exist.
+        /// </summary>
+        public Stream UpdateHistoryGetStream(string applicationName = ActivityLogApplicationName)
+        {
+            return new ActivityLog().UpdateHistoryGetStream(ServiceCfg.ActivityLogPathName, applicationName);
+        }
+
+        /// <summary>
+        /// A stream of the activity log (UTF-16 XML, a LogEntries root) with the application's
+        /// entries whose timestamp (local time) falls in the range, given in UTC (From included, To
+        /// excluded). Throws FileNotFoundException while the activity log does not exist.
+        /// </summary>
+        public Stream ActivityLogGetStream(TimeRange timeRange, string applicationName = ActivityLogApplicationName)
+        {
+            return new ActivityLog().ActivityLogGetStream(ServiceCfg.ActivityLogPathName, applicationName, timeRange, Language.English);
         }
 
         /// <summary>
@@ -79,6 +133,31 @@ namespace Torritix.Obviria.Update
             CatalogInfo catalog = CatalogLoader.Load(applicationName, catalogLocation, proxyInfo, CancellationToken.None);
             string systemId = new ScanInventory(InventoryCollector.Collect()).SystemId;
             return catalog.Manifest.SoftwareComponents.Any(component => component.SupportedSystems.Contains(systemId, StringComparer.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Starts installing a driver library (a cab): extracts it into a working folder of its own
+        /// (deleted at the end), checks that its Manifest.xml has drivers for this computer's model
+        /// and devices, and installs each with DPInst. driverInstalled, when given, is called on the
+        /// engine's thread with each driver's result as it comes. A cab that cannot be extracted
+        /// faults the operation. Throws InvalidOperationException while another operation runs.
+        /// </summary>
+        /// <param name="applicationName">The client; only it may cancel the operation.</param>
+        /// <param name="driverLibraryLocation">The path of the library's cab.</param>
+        /// <returns>The operation id, for GetDriverLibraryResult.</returns>
+        public Guid StartDriverLibraryInstall(string applicationName, string driverLibraryLocation, Action<DriverInstallResult> driverInstalled = null)
+        {
+            return _operationContainer.Start(new DriverLibraryOperation(applicationName, driverLibraryLocation, driverInstalled));
+        }
+
+        /// <summary>
+        /// The result of a completed driver-library install: each attempted driver's result, whether
+        /// a restart is needed, or why the library was refused. Null while it runs and when it
+        /// faulted or was cancelled.
+        /// </summary>
+        public DriverLibraryOperationResult GetDriverLibraryResult(Guid operationId)
+        {
+            return _operationContainer.GetResult(operationId) as DriverLibraryOperationResult;
         }
     }
 }

@@ -554,6 +554,11 @@ namespace Torritix.Obviria.Update.Operations
             InstallSingleDriver(releaseDriverInfo, ref previousLogInfo, incrementedItrCount, out dpinstExitCode, preInstallAllDrivers);
 
             _Logger.Debug(String.Format("Install complete for iteration {0} with exit code {1}", incrementedItrCount, dpinstExitCode.ToString()));
+            // -1: DPInst did not run (it could not be verified or started); a failed pass with no packages.
+            if (dpinstExitCode == -1)
+            {
+                dpinstExitCode = GenerateExitCodeAsInt(FailedOrRestart.DriverPkgFailedToInstall, 0, 0, 0);
+            }
             byte[] errorCodeByteArray = IntToByteArray(dpinstExitCode);
             // The status byte is compared as a whole, so a byte holding any other combination of
             // bits matches none of the states.
@@ -585,9 +590,8 @@ namespace Torritix.Obviria.Update.Operations
 
             if (!reInstallDrivers)
             {
-                // The first pass can never match, because previousExitCode starts at -1 and the
-                // installed byte of a -1 code is 0xFF. A failed launch (-1) therefore never ends
-                // the loop early.
+                // The first pass can never match, because previousExitCode starts at -1 and no
+                // decoded code is -1 (a failed launch is decoded above), so at least two passes run.
                 if ((previousExitCode == dpinstExitCode) && (errorCodeByteArray[DPInstReturnCodes.DriverPkgInstalled] == 0x0))
                 {
                     isExitLoop = true;

@@ -253,13 +253,24 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
             var list = new List<string>();
             foreach (var device in component.SoftwareComponent.SupportedDevices.Devices)
             {
-                var listDependencyIds = device.Dependencies.Select(update => update.PrerequisiteID.ToLowerInvariant()).ToList();
+                // A dependency that the computer already meets needs no package in the list.
+                var listDependencyIds = device.Dependencies.Where(update => !IsDependencyInstalled(update)).Select(update => update.PrerequisiteID.ToLowerInvariant()).ToList();
                 if (listDependencyIds?.Count > 0)
                 {
                     list.AddRange(listDependencyIds);
                 }
             }
             return list;
+        }
+
+        /// <summary>
+        /// True when the dependency's device has an application of its type at its version or newer.
+        /// </summary>
+        private bool IsDependencyInstalled(ComponentDependency dependency)
+        {
+            return _inventory.GetSystemDevices().Any(device => string.Equals(device.ComponentID, dependency.ComponentID, StringComparison.OrdinalIgnoreCase)
+                && device.DeviceApplications.Any(application => string.Equals(application.ComponentType, dependency.ComponentType, StringComparison.OrdinalIgnoreCase)
+                    && Versioning.VersionCompare(GetIcAppVersion(application), dependency.Version) != VersionCompareResult.VersionLesser));
         }
 
         /// <summary>
