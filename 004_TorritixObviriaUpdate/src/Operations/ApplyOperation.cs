@@ -52,14 +52,14 @@ namespace Torritix.Obviria.Update.Operations
 
         protected override OperationResult Execute(CancellationToken cancellationToken)
         {
-            SetStage(ProgressStage.LoadingCatalog, 0f, OperationRequest.CatalogLocation, 0, 0);
+            SetStage(ProgressStage.LoadingCatalog, 0f, OperationRequest.CatalogLocation);
             CatalogInfo catalog = CatalogLoader.Load(ApplicationName, OperationRequest.CatalogLocation, _proxyInfo, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
-            SetStage(ProgressStage.CollectingInventory, 0.05f, null, 0, 0);
+            SetStage(ProgressStage.CollectingInventory, 0.05f, null);
             ScanInventory inventory = new ScanInventory(InventoryCollector.Collect());
 
-            SetStage(ProgressStage.AnalyzingUpdates, 0.1f, null, 0, 0);
+            SetStage(ProgressStage.AnalyzingUpdates, 0.1f, null);
             DupCatalogAnalyzer analyzer = new DupCatalogAnalyzer(inventory, catalog, ClientCatalogType.Pdk);
             List<ComponentInfo> selected = analyzer.GetSystemUpdates(null, null).Where(update => _selection == null || _selection(update)).ToList();
             List<ComponentInfo> withPrerequisites = analyzer.GetPrerequisiteComponents(selected);
@@ -216,19 +216,6 @@ namespace Torritix.Obviria.Update.Operations
                                      ran ? CustomLevel.Normal : CustomLevel.Diagnostic, installResult.Message, DateTime.Now,
                                      downloading ? "Download" : "Install", succeeded ? "Success" : installResult.Status == UpdateInstallStatus.Skipped ? "Skipped" : "Failure",
                                      installResult.Name, update.SoftwareComponent.ComponentType?.Value, update.Version);
-        }
-
-        private void SetStage(ProgressStage stage, float completion, string itemName, int currentItem, int totalItem)
-        {
-            using (ProgressState.Access())
-            {
-                ProgressState.Stage = stage;
-                ProgressState.StageCompletion = 0f;
-                ProgressState.Completion = completion;
-                ProgressState.ItemName = itemName;
-                ProgressState.CurrentItem = currentItem;
-                ProgressState.TotalItem = totalItem;
-            }
         }
     }
 }

@@ -49,14 +49,14 @@ namespace Torritix.Obviria.Update.Operations
             string workingFolder = Path.Combine(Path.GetTempPath(), "RALTARIO", "DriverLibrary", Id.ToString("N"));
             try
             {
-                SetStage(EXTRACTING_STAGE, 0f, cabPath, 0, 0);
+                SetStage(EXTRACTING_STAGE, 0f, cabPath);
                 if (!RemoteFile.ExtractAllFilesFromCab(cabPath, workingFolder, ReportExtraction))
                 {
                     throw new InvalidDataException(string.Format("Unable to extract the driver library [{0}].", cabPath));
                 }
                 cancellationToken.ThrowIfCancellationRequested();
 
-                SetStage(VALIDATING_STAGE, 0.2f, null, 0, 0);
+                SetStage(VALIDATING_STAGE, 0.2f, null);
                 DriverLibraryInstaller installer = new DriverLibraryInstaller(workingFolder, InventoryCollector.Collect());
                 string errorMessage;
                 if (!installer.Validate(out errorMessage))
@@ -120,19 +120,6 @@ namespace Torritix.Obviria.Update.Operations
             if (_driverInstalled != null)
             {
                 _driverInstalled(progress.InstallResult);
-            }
-        }
-
-        private void SetStage(ProgressStage stage, float completion, string itemName, int currentItem, int totalItem)
-        {
-            using (ProgressState.Access())
-            {
-                ProgressState.Stage = stage;
-                ProgressState.StageCompletion = 0f;
-                ProgressState.Completion = completion;
-                ProgressState.ItemName = itemName;
-                ProgressState.CurrentItem = currentItem;
-                ProgressState.TotalItem = totalItem;
             }
         }
     }

@@ -72,6 +72,22 @@ namespace Torritix.Obviria.Update.Operations
         }
 
         /// <summary>
+        /// Starts a stage of the progress: its item, and its place among the items of the stage.
+        /// </summary>
+        protected void SetStage(ProgressStage stage, float completion, string itemName, int currentItem = 0, int totalItem = 0)
+        {
+            using (ProgressState.Access())
+            {
+                ProgressState.Stage = stage;
+                ProgressState.StageCompletion = 0f;
+                ProgressState.Completion = completion;
+                ProgressState.ItemName = itemName;
+                ProgressState.CurrentItem = currentItem;
+                ProgressState.TotalItem = totalItem;
+            }
+        }
+
+        /// <summary>
         /// Does the work; throws OperationCanceledException for the token when cancelled.
         /// </summary>
         protected abstract OperationResult Execute(CancellationToken cancellationToken);

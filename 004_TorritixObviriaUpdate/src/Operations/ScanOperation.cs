@@ -43,16 +43,5 @@ namespace Torritix.Obviria.Update.Operations
             }
             return result;
         }
-
-        private void SetStage(ProgressStage stage, float completion, string itemName)
-        {
-            using (ProgressState.Access())
-            {
-                ProgressState.Stage = stage;
-                ProgressState.StageCompletion = 0f;
-                ProgressState.Completion = completion;
-                ProgressState.ItemName = itemName;
-            }
-        }
     }
 }
