@@ -66,6 +66,12 @@ Values:
   -updateType            comma-separated: bios,firmware,driver,application,utility,others
   -updateSeverity        comma-separated: critical,recommended,optional
   -updateDeviceCategory  comma-separated: audio,chipset,input,network,storage,video,others
+  -scheduleWeekly        <day>,<hh:mm>, such as Mon,23:45
+  -scheduleMonthly       <day 1-31>,<hh:mm>, such as 28,00:45
+  -scheduleAuto          every 3 days at 12:00; -scheduleManual removes the update event
+  -scheduleAction        NotifyAvailableUpdates, DownloadAndNotify or DownloadInstallAndNotify
+  -scheduledReboot       minutes to wait before restarting after scheduled updates, 0 for none
+  -exportSettings        the settings are written to " + Operations.ConfigureConsole.EXPORT_FILE + @" in the folder
   -password              at most 64 characters
   -encryptionKey         8 to 64 characters, no white space, at least one upper-case letter,
                          one lower-case letter and one digit
@@ -196,6 +202,7 @@ local application data folder, Torritix/RALTARIO).";
                 folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Torritix", "RALTARIO");
             }
 
+            SettingsFolder = folder;
             ConfigManager.Configure(typeof(ServiceCfg), new XmlFileStorage(Path.Combine(folder, "ServiceCfg.xml")), true);
             ConfigManager.Configure(typeof(RALTARIOCfg), new XmlFileStorage(Path.Combine(folder, "RALTARIOCfg.xml")), true);
             ConfigManager.Configure(typeof(Settings), new XmlFileStorage(Path.Combine(folder, "Settings.xml")), true);
@@ -213,6 +220,12 @@ local application data folder, Torritix/RALTARIO).";
                     break;
                 case Arguments.COMMAND_ENCRYPTPSWD:
                     GenerateEncryptedPassword(command);
+                    break;
+                case Arguments.COMMAND_DRIVERINSTALL:
+                    RunDriverInstall(command);
+                    break;
+                case Arguments.COMMAND_CONFIGURE:
+                    RunConfigure(command);
                     break;
                 default:
                     CliLog.LogInfo(string.Format("The command '{0}' is not supported.", command.Command), true, true);

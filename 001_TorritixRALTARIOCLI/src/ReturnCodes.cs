@@ -11,6 +11,7 @@ namespace Torritix.RALTARIO.CLI
         FatalError = 1,
         RebootPendingError = 2,
         UnsupportedModelError = 3,
+        RebootRequired = 4,
 
         // The command line could not be parsed.
         ParseNoInputArgumentsError = 100,
@@ -26,6 +27,16 @@ namespace Torritix.RALTARIO.CLI
         // /scan
         ScanUnableToDetermineUpdatesError = 500,
         ScanCheckForUpdatesCancelledError = 501,
-        ScanDownloadError = 502
+        ScanDownloadError = 502,
+
+        // /configure
+        ConfigureSettingsLockedError = 600,
+
+        // /driverInstall
+        DriverInstallNotForThisSystemError = 700,
+        DriverInstallExtractionError = 701,
+        DriverInstallInvalidLibraryError = 702,
+        DriverInstallDriverFailedError = 703,
+        DriverInstallCancelledError = 704
     }
 }

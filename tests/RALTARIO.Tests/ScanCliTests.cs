@@ -151,7 +151,7 @@ namespace RALTARIO.Tests
                 .Save(Path.Combine(_folder, "settings", file));
         }
 
-        private (int, string) Run(params string[] args)
+        internal (int, string) Run(params string[] args)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {

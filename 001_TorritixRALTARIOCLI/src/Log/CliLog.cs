@@ -1,11 +1,13 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 
 namespace Torritix.RALTARIO.CLI.Log
 {
     /// <summary>
     /// The log of the command-line program. Messages go to the console unless -silent is given,
-    /// and to the -outputLog file when one is given; debug messages go to the file only.
+    /// and to the -outputLog file when one is given; debug messages go to the file only. The
+    /// engine's log (System.Diagnostics.Trace) goes to the file as well.
     /// </summary>
     public static class CliLog
     {
@@ -13,6 +15,7 @@ namespace Torritix.RALTARIO.CLI.Log
         private static bool _silent;
         private static StreamWriter _logFile;
         private static bool _indicatorShown;
+        private static readonly TraceListener _engineLog = new LogFileTraceListener();
 
         /// <summary>
         /// Whether console output is suppressed (-silent).
@@ -32,6 +35,10 @@ namespace Torritix.RALTARIO.CLI.Log
             lock (_lock)
             {
                 CloseLogFile();
+                if (!Trace.Listeners.Contains(_engineLog))
+                {
+                    Trace.Listeners.Add(_engineLog);
+                }
                 _silent = silent;
                 if (!string.IsNullOrEmpty(logFilePath))
                 {
@@ -136,6 +143,28 @@ namespace Torritix.RALTARIO.CLI.Log
             if (exception != null)
             {
                 _logFile.WriteLine(exception.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Writes the engine's trace lines, as they are, to the -outputLog file.
+        /// </summary>
+        private sealed class LogFileTraceListener : TraceListener
+        {
+            public override void Write(string message)
+            {
+                lock (_lock)
+                {
+                    if (_logFile != null)
+                    {
+                        _logFile.Write(message);
+                    }
+                }
+            }
+
+            public override void WriteLine(string message)
+            {
+                Write(message + Environment.NewLine);
             }
         }
 

@@ -47,6 +47,14 @@ namespace Torritix.RALTARIO.CLI.Operations
         public static bool CancelWaitsForService { get; set; }
 
         /// <summary>
+        /// The engine, one for every operation of this process.
+        /// </summary>
+        internal static Torritix.Obviria.Update.Update Engine
+        {
+            get { return _engine; }
+        }
+
+        /// <summary>
         /// The updates to keep; null keeps every one.
         /// </summary>
         public Expression<Predicate<SoftwareComponentFilter>> Filter { get; set; }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace Torritix.Obviria.Configuration
@@ -18,6 +19,28 @@ namespace Torritix.Obviria.Configuration
         public static void Configure(Type configType, IConfigStorage storage, bool includeNested)
         {
             Configure(configType, storage, includeNested, string.Empty);
+        }
+
+        /// <summary>
+        /// Every static ConfigValue property of the class and of its nested classes.
+        /// </summary>
+        public static List<IConfigValue> GetValues(Type configType)
+        {
+            List<IConfigValue> values = new List<IConfigValue>();
+            foreach (PropertyInfo property in configType.GetProperties(BindingFlags.Public | BindingFlags.Static))
+            {
+                if (property.PropertyType.IsGenericType && property.PropertyType.GetGenericTypeDefinition() == typeof(ConfigValue<>))
+                {
+                    values.Add((IConfigValue)property.GetValue(null));
+                }
+            }
+
+            foreach (Type nestedType in configType.GetNestedTypes(BindingFlags.Public))
+            {
+                values.AddRange(GetValues(nestedType));
+            }
+
+            return values;
         }
 
         private static void Configure(Type configType, IConfigStorage storage, bool includeNested, string prefix)

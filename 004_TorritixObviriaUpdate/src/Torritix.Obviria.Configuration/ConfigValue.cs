@@ -8,7 +8,7 @@ namespace Torritix.Obviria.Configuration
     /// whose setter copies the assigned value into the bound instance, so that an assignment of
     /// a plain T (through the implicit conversion) is written to the storage.
     /// </summary>
-    public sealed class ConfigValue<T>
+    public sealed class ConfigValue<T> : IConfigValue
     {
         private T _localValue;
 
@@ -56,6 +56,17 @@ namespace Torritix.Obviria.Configuration
                     Storage.Write(Name, TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(value));
                 }
             }
+        }
+
+        public string Text
+        {
+            get { return TypeDescriptor.GetConverter(typeof(T)).ConvertToInvariantString(Value); }
+            set { Value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(value); }
+        }
+
+        public void RestoreDefault()
+        {
+            Value = DefaultValue;
         }
 
         public override string ToString()
