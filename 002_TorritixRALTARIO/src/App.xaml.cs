@@ -28,7 +28,7 @@ using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Core;
 using Torritix.Obviria.ServiceShell.Core.Configuration;
 using Torritix.Obviria.Update;
-using Torritix.Obviria.UpdateClient;
+using Torritix.Obviria.Update.Client;
 using Torritix.Obviria.UserSettings.Configuration;
 using Torritix.Obviria.UserSettings.Configuration.Constants;
 using Torritix.App.Core.Configuration;
@@ -181,6 +181,9 @@ namespace Torritix.RALTARIO {
                     new FirstReadLastWriteSelector(
                         new XmlFileStorage(commonCfgPathName),
                         new RegistryStorage(@"HKLM\SOFTWARE\TORRITIX\UpdateService\Common")), true);
+
+                // The engine runs in this process: its settings (install history, ...) are kept too.
+                ConfigManager.Configure(typeof(ServiceCfg), new RegistryStorage(@"HKLM\SOFTWARE\TORRITIX\UpdateService\Service"), true);
 
                 Assembly asm = Assembly.GetAssembly(typeof(App));
                 LogManager.Configure(asm, new LogAppender[] {

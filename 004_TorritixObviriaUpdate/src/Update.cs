@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Torritix.App.Core.Configuration;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.Update.Operations;
 using Torritix.Obviria.Update.Operations.Common;
@@ -113,7 +114,19 @@ namespace Torritix.Obviria.Update
         public List<ComponentInfo> GetScanResult(Guid operationId)
         {
             ScanOperationResult result = _operationContainer.GetResult(operationId) as ScanOperationResult;
+            if (result != null)
+            {
+                RALTARIOCfg.LastCheck = DateTime.Now;
+            }
             return result == null ? null : result.Updates;
+        }
+
+        /// <summary>
+        /// When a scan last gave its result (GetScanResult); MinValue before the first.
+        /// </summary>
+        public DateTime GetLastCheck()
+        {
+            return RALTARIOCfg.LastCheck;
         }
 
         /// <summary>

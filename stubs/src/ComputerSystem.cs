@@ -9,6 +9,8 @@ namespace Torritix.Obviria.FrameworkCore.WMI
     /// </summary>
     public sealed class ComputerSystem
     {
+        public string Manufacturer { get; private set; }
+
         public string Model { get; private set; }
 
         /// <summary>
@@ -16,7 +18,8 @@ namespace Torritix.Obviria.FrameworkCore.WMI
         /// </summary>
         public static IEnumerable<ComputerSystem> GetInstances()
         {
-            return new[] { new ComputerSystem { Model = SimulatedComputer.Load(SimulatedComputer.FilePath).Model } };
+            SimulatedComputer computer = SimulatedComputer.Load(SimulatedComputer.FilePath);
+            return new[] { new ComputerSystem { Manufacturer = computer.Manufacturer, Model = computer.Model } };
         }
     }
 }

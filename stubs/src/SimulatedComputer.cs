@@ -10,7 +10,7 @@ using Torritix.Obviria.Update.XmlModels;
 namespace Torritix.Obviria.Stubs
 {
     /// <summary>
-    /// The simulated computer: model, system ID, OS architecture, last boot time, BitLocker state
+    /// The simulated computer: manufacturer, model, system ID, OS architecture, last boot time, BitLocker state
     /// and devices with their installed applications. Writes edit the file in place, so that the
     /// rest of it (power adapter, BIOS password, comments) is kept.
     /// </summary>
@@ -18,6 +18,8 @@ namespace Torritix.Obviria.Stubs
     public sealed class SimulatedComputer
     {
         public const string EnvironmentVariable = "RALTARIO_COMPUTER";
+
+        public string Manufacturer { get; set; }
 
         public string Model { get; set; }
 

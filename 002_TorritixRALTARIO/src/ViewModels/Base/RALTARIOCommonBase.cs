@@ -441,7 +441,7 @@ namespace Torritix.RALTARIO.ViewModels.Base
                             type == Torritix.GUI.Core.Constants.ApplicationErrorType.Fatal
                                 ? "localFatalApplicationError"
                                 : "localApplicationActionError"));
-                        Clarity.Controls.Torritix_MessageBox.Show(errorMsg, titleMsg, MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None, false);
+                        Clarity.Controls.Torritix_MessageBox.Show(titleMsg, errorMsg, MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None, false);
                     }
                 }
             }
