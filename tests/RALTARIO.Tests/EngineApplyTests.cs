@@ -227,7 +227,7 @@ namespace RALTARIO.Tests
         /// <summary>
         /// Serves the folder's files on a free loopback port; 404 for anything else.
         /// </summary>
-        private static HttpListener StartServer(string folder, out string prefix)
+        internal static HttpListener StartServer(string folder, out string prefix)
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -254,7 +254,7 @@ namespace RALTARIO.Tests
             return listener;
         }
 
-        private static string FindStubs()
+        internal static string FindStubs()
         {
             DirectoryInfo folder = new DirectoryInfo(AppContext.BaseDirectory);
             while (!Directory.Exists(Path.Combine(folder.FullName, "stubs", "repository")))

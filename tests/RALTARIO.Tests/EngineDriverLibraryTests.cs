@@ -24,7 +24,7 @@ namespace RALTARIO.Tests
     {
         private const string Model = "Torritix Obvi 5400";
 
-        private static readonly string StubsFolder = FindStubs();
+        private static readonly string StubsFolder = EngineApplyTests.FindStubs();
         private static readonly string LibraryFolder = Path.Combine(StubsFolder, "driverlibrary", "Obvi5400");
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "raltario-drivers-" + Guid.NewGuid().ToString("N"));
@@ -194,16 +194,6 @@ namespace RALTARIO.Tests
                 Assert.Equal(0, process.ExitCode);
             }
             return cab;
-        }
-
-        private static string FindStubs()
-        {
-            DirectoryInfo folder = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "stubs", "driverlibrary")))
-            {
-                folder = folder.Parent;
-            }
-            return Path.Combine(folder.FullName, "stubs");
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Obviria.Stubs;
@@ -21,7 +20,7 @@ namespace RALTARIO.Tests
     [Collection("Engine")]
     public class EngineOperationTests : IDisposable
     {
-        private static readonly string StubsFolder = FindStubs();
+        private static readonly string StubsFolder = EngineApplyTests.FindStubs();
 
         private readonly string _computerPath = Path.Combine(Path.GetTempPath(), "raltario-computer-" + Guid.NewGuid().ToString("N") + ".xml");
         private readonly string _previousComputer = Environment.GetEnvironmentVariable(SimulatedComputer.EnvironmentVariable);
@@ -61,7 +60,7 @@ namespace RALTARIO.Tests
         [InlineData("missing.xml", false)]
         public void Scan_DownloadsAnHttpCatalogAndReportsADownloadFailure(string file, bool found)
         {
-            HttpListener listener = StartServer(File.ReadAllBytes(Path.Combine(StubsFolder, "repository", "catalog.xml")), out string prefix);
+            HttpListener listener = EngineApplyTests.StartServer(Path.Combine(StubsFolder, "repository"), out string prefix);
             try
             {
                 Update update = new Update();
@@ -123,41 +122,6 @@ namespace RALTARIO.Tests
         private static string Describe(List<ComponentInfo> updates, bool catalogOnly)
         {
             return string.Join(" ", updates.Where(u => catalogOnly == (u.SystemApplicability.ToString() == "Catalog")).Select(u => u.ReleaseID).OrderBy(id => id));
-        }
-
-        private static HttpListener StartServer(byte[] catalog, out string prefix)
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            prefix = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)probe.LocalEndpoint).Port);
-            probe.Stop();
-            HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context = listener.GetContext();
-                    context.Response.StatusCode = context.Request.Url.AbsolutePath == "/catalog.xml" ? 200 : 404;
-                    if (context.Response.StatusCode == 200)
-                    {
-                        context.Response.OutputStream.Write(catalog, 0, catalog.Length);
-                    }
-                    context.Response.Close();
-                }
-            });
-            return listener;
-        }
-
-        private static string FindStubs()
-        {
-            DirectoryInfo folder = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "stubs", "repository")))
-            {
-                folder = folder.Parent;
-            }
-            return Path.Combine(folder.FullName, "stubs");
         }
 
         /// <summary>
