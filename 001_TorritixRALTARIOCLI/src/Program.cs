@@ -204,6 +204,7 @@ local application data folder, Torritix/RALTARIO).";
 
             SettingsFolder = folder;
             ConfigManager.Configure(typeof(ServiceCfg), new XmlFileStorage(Path.Combine(folder, "ServiceCfg.xml")), true);
+            ServiceCfg.ActivityLogPathName = Path.Combine(folder, "ActivityLog.xml");
             ConfigManager.Configure(typeof(RALTARIOCfg), new XmlFileStorage(Path.Combine(folder, "RALTARIOCfg.xml")), true);
             ConfigManager.Configure(typeof(Settings), new XmlFileStorage(Path.Combine(folder, "Settings.xml")), true);
         }
@@ -226,6 +227,9 @@ local application data folder, Torritix/RALTARIO).";
                     break;
                 case Arguments.COMMAND_CONFIGURE:
                     RunConfigure(command);
+                    break;
+                case Arguments.COMMAND_APPLYUPDATES:
+                    RunApplyUpdates(command);
                     break;
                 default:
                     CliLog.LogInfo(string.Format("The command '{0}' is not supported.", command.Command), true, true);

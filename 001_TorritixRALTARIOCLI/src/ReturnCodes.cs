@@ -37,6 +37,11 @@ namespace Torritix.RALTARIO.CLI
         DriverInstallExtractionError = 701,
         DriverInstallInvalidLibraryError = 702,
         DriverInstallDriverFailedError = 703,
-        DriverInstallCancelledError = 704
+        DriverInstallCancelledError = 704,
+
+        // /applyUpdates
+        ApplyUpdatesFailedError = 800,
+        ApplyUpdatesCancelledError = 801,
+        ApplyUpdatesEncryptedPasswordError = 802
     }
 }

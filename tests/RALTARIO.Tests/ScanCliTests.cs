@@ -42,6 +42,14 @@ namespace RALTARIO.Tests
             get { return Path.Combine(_root, "stubs", "repository", "catalog.xml"); }
         }
 
+        /// <summary>
+        /// The copy of the simulated computer that the program runs on.
+        /// </summary>
+        internal string ComputerFile
+        {
+            get { return _computer; }
+        }
+
         public void Dispose()
         {
             Directory.Delete(_folder, true);

@@ -184,7 +184,7 @@ namespace Torritix.RALTARIO.CLI.Operations
         /// <summary>
         /// The catalog location as the engine takes it: a local path or an address.
         /// </summary>
-        private string CatalogLocation
+        internal string CatalogLocation
         {
             get { return CatalogPath.IsFile ? CatalogPath.LocalPath : CatalogPath.AbsoluteUri; }
         }
