@@ -222,23 +222,9 @@ namespace Torritix.RALTARIO.CLI.Operations
                                          installed, failed, result.Updates.Count - installed - failed, result.Updates.Count), true, true);
 
             Program.ReturnCode = failed > 0 ? ReturnCodes.ApplyUpdatesFailedError : ReturnCodes.Normal;
-            if (result.IsRebootRequired)
+            if (result.IsRebootRequired && UpdateCliModel.HandleRequiredReboot(_updateCliModel.RebootConsent, "updates") && failed == 0)
             {
-                if (_updateCliModel.RebootConsent)
-                {
-                    CliLog.LogInfo("The system restarts to complete the updates.", true, true);
-                    ServiceAccessor.WindowsManagement.Restart();
-                }
-                else
-                {
-                    // Compared as text with the last boot time by the next scan.
-                    RALTARIOCfg.RequiredRebootPending = ServiceAccessor.WindowsManagement.LastRebootTime().ToString();
-                    CliLog.LogInfo("A reboot is required to complete the updates.", true, true);
-                    if (failed == 0)
-                    {
-                        Program.ReturnCode = ReturnCodes.RebootRequired;
-                    }
-                }
+                Program.ReturnCode = ReturnCodes.RebootRequired;
             }
         }
 

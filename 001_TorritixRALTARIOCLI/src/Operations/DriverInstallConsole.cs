@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 
-using ServiceAccessor = Torritix.App.Core.ServiceAccessor;
-using Torritix.App.Core.Configuration;
 using Torritix.Obviria.Update;
 using Torritix.Obviria.Update.Operations;
 
@@ -215,23 +213,9 @@ namespace Torritix.RALTARIO.CLI.Operations
             CliLog.LogInfo(string.Format("Driver install completed: {0} installed, {1} failed of {2} driver(s).", installed, failed, result.Drivers.Count), true, true);
 
             Program.ReturnCode = failed > 0 ? ReturnCodes.DriverInstallDriverFailedError : ReturnCodes.Normal;
-            if (result.IsRebootRequired)
+            if (result.IsRebootRequired && UpdateCliModel.HandleRequiredReboot(_rebootConsent, "driver install") && failed == 0)
             {
-                if (_rebootConsent)
-                {
-                    CliLog.LogInfo("The system restarts to complete the driver install.", true, true);
-                    ServiceAccessor.WindowsManagement.Restart();
-                }
-                else
-                {
-                    // Compared as text with the last boot time by the next scan.
-                    RALTARIOCfg.RequiredRebootPending = ServiceAccessor.WindowsManagement.LastRebootTime().ToString();
-                    CliLog.LogInfo("A reboot is required to complete the driver install.", true, true);
-                    if (failed == 0)
-                    {
-                        Program.ReturnCode = ReturnCodes.RebootRequired;
-                    }
-                }
+                Program.ReturnCode = ReturnCodes.RebootRequired;
             }
         }
 

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
+using ServiceAccessor = Torritix.App.Core.ServiceAccessor;
+using Torritix.App.Core.Configuration;
 using Torritix.Obviria.Update;
 using Torritix.Obviria.Update.Client;
 using Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyzer.UpdateObjects;
@@ -72,6 +74,27 @@ namespace Torritix.RALTARIO.CLI.Operations
         #endregion
 
         #region Public Methods
+
+        /// <summary>
+        /// Restarts the computer when the user consented (-reboot=enable); else records the pending
+        /// reboot, which the next scan compares as text with the last boot time.
+        /// </summary>
+        /// <param name="operationName">What the reboot completes, for the message.</param>
+        /// <returns>True when the reboot is left pending.</returns>
+        internal static bool HandleRequiredReboot(bool rebootConsent, string operationName)
+        {
+            if (rebootConsent)
+            {
+                CliLog.LogInfo(string.Format("The system restarts to complete the {0}.", operationName), true, true);
+                ServiceAccessor.WindowsManagement.Restart();
+                return false;
+            }
+
+            RALTARIOCfg.RequiredRebootPending = ServiceAccessor.WindowsManagement.LastRebootTime().ToString();
+            CliLog.LogInfo(string.Format("A reboot is required to complete the {0}.", operationName), true, true);
+            return true;
+        }
+
 
         /// <summary>
         /// The filter of -updateType, -updateSeverity and -updateDeviceCategory (comma-separated
