@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -19,6 +18,8 @@ namespace RALTARIO.Tests
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "raltario-cli-" + Guid.NewGuid().ToString("N"));
 
+        private readonly ScanCliTests _cli = new ScanCliTests();
+
         public CliTests()
         {
             Directory.CreateDirectory(_folder);
@@ -27,12 +28,13 @@ namespace RALTARIO.Tests
         public void Dispose()
         {
             Directory.Delete(_folder, true);
+            _cli.Dispose();
         }
 
         [Fact]
         public void Help_ShowsEveryCommandAndOption()
         {
-            (int code, string output) = Run("/help");
+            (int code, string output) = _cli.Run("/help");
 
             Assert.Equal((int)ReturnCodes.Normal, code);
             foreach (FieldInfo field in typeof(Arguments).GetFields().Where(f => f.IsLiteral && (f.Name.StartsWith("COMMAND_") || f.Name.StartsWith("OPTION_"))))
@@ -45,7 +47,7 @@ namespace RALTARIO.Tests
         [Fact]
         public void Version_PrintsProgramVersion()
         {
-            (int code, string output) = Run("/version");
+            (int code, string output) = _cli.Run("/version");
 
             Assert.Equal((int)ReturnCodes.Normal, code);
             Assert.Equal(typeof(Program).Assembly.GetName().Version.ToString(3), output.Trim());
@@ -58,8 +60,8 @@ namespace RALTARIO.Tests
         {
             string outputFolder = Path.Combine(_folder, "out");
             (int code, string output) = toFile
-                ? Run("/generateEncryptedPassword", "-password=Bios Pa55", "-encryptionKey=" + Key, "-outputPath=" + outputFolder)
-                : Run("/generateEncryptedPassword", "-password=Bios Pa55", "-encryptionKey=" + Key);
+                ? _cli.Run("/generateEncryptedPassword", "-password=Bios Pa55", "-encryptionKey=" + Key, "-outputPath=" + outputFolder)
+                : _cli.Run("/generateEncryptedPassword", "-password=Bios Pa55", "-encryptionKey=" + Key);
 
             Assert.Equal((int)ReturnCodes.Normal, code);
             string filePath = Path.Combine(outputFolder, Program.ENCRYPTED_PASSWORD_FILE);
@@ -88,7 +90,7 @@ namespace RALTARIO.Tests
         [InlineData(ReturnCodes.ParseInvalidOptionsError, "requires the options '-password' and '-encryptionKey'", "/generateEncryptedPassword", "-password=x")]
         public void CommandLine_ErrorsEndWithTheirMessageAndCode(ReturnCodes expected, string message, params string[] args)
         {
-            (int code, string output) = Run(args);
+            (int code, string output) = _cli.Run(args);
 
             Assert.Equal((int)expected, code);
             Assert.Contains(message, output);
@@ -108,7 +110,7 @@ namespace RALTARIO.Tests
         [InlineData("conflicts with the specified value (proxy:8080)", "/configure", "-proxyHost=proxy:8080", "-proxyPort=3128")]
         public void OptionValues_AreCheckedWithTheirMessage(string message, params string[] args)
         {
-            (int code, string output) = Run(args);
+            (int code, string output) = _cli.Run(args);
 
             Assert.Equal((int)ReturnCodes.ParseInvalidOptionDataError, code);
             Assert.Contains(message, output);
@@ -120,54 +122,10 @@ namespace RALTARIO.Tests
         [InlineData("/configure", "-scheduleAuto", "-scheduleManual")]
         public void ConfigureOptions_InvalidCombinationsAreRefused(params string[] args)
         {
-            (int code, string output) = Run(args);
+            (int code, string output) = _cli.Run(args);
 
             Assert.Equal((int)ReturnCodes.ParseInvalidOptionCombinationError, code);
             Assert.Contains("Invalid combination of switches provided.", output);
-        }
-
-        /// <summary>
-        /// Runs the built program with the settings in the test's folder.
-        /// </summary>
-        private (int, string) Run(params string[] args)
-        {
-            ProcessStartInfo start = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-                WorkingDirectory = _folder
-            };
-            start.ArgumentList.Add(ProgramPath());
-            foreach (string arg in args)
-            {
-                start.ArgumentList.Add(arg);
-            }
-
-            start.Environment[Program.SETTINGS_DIR_VARIABLE] = Path.Combine(_folder, "settings");
-
-            using (Process process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-                Assert.True(process.WaitForExit(30000), "The program did not end.");
-                return (process.ExitCode, output);
-            }
-        }
-
-        /// <summary>
-        /// The program built beside this test assembly's configuration (Debug or Release).
-        /// </summary>
-        private static string ProgramPath()
-        {
-            DirectoryInfo testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            string configuration = testOutput.Parent.Name;
-            DirectoryInfo root = testOutput;
-            while (!File.Exists(Path.Combine(root.FullName, "RALTARIO.slnx")))
-            {
-                root = root.Parent;
-            }
-
-            return Path.Combine(root.FullName, "001_TorritixRALTARIOCLI", "bin", configuration, "net10.0", "Torritix.RALTARIO.CLI.dll");
         }
     }
 }
