@@ -105,7 +105,9 @@ namespace Torritix.RALTARIO.CLI.Operations
                 CliLog.LogInfo("Applying updates...", true, true);
                 Torritix.Obviria.Update.Update engine = UpdateCliModel.Engine;
                 Guid operationId = engine.StartApply(UpdateCliModel.APPLICATION_NAME, _updateCliModel.CatalogLocation, Selection(), _options, _proxyInfo);
-                OperationProgress progress = WaitForOperation(engine);
+                // Ctrl+C waits until the engine has stopped the operation.
+                UpdateCliModel.CancelWaitsForService = true;
+                OperationProgress progress = UpdateCliModel.WaitForOperation(ShowProgress, POLL_INTERVAL_MILLISECONDS);
                 if (progress.IsCanceled)
                 {
                     CliLog.LogInfo("The apply updates operation was canceled.", true, true);
@@ -141,30 +143,6 @@ namespace Torritix.RALTARIO.CLI.Operations
             bool inventoryOnly = (Constants.FilterApplicableModes)Settings.UpdateFilter.FilterApplicableMode != Constants.FilterApplicableModes.None;
             return component => (filter == null || filter(new SoftwareComponentFilter(component.SoftwareComponent)))
                                 && (!inventoryOnly || component.SystemApplicability == SystemApplicabilityType.Inventory);
-        }
-
-        /// <summary>
-        /// Polls the operation until it ends, shows each download and install it reaches and
-        /// passes Ctrl+C on.
-        /// </summary>
-        private OperationProgress WaitForOperation(Torritix.Obviria.Update.Update engine)
-        {
-            bool cancelSent = false;
-            OperationProgress progress = engine.GetProgress();
-            while (!progress.IsCompleted)
-            {
-                if (Program.IsCancellationRequested && !cancelSent)
-                {
-                    engine.Cancel(UpdateCliModel.APPLICATION_NAME);
-                    cancelSent = true;
-                }
-
-                ShowProgress(progress);
-                Thread.Sleep(POLL_INTERVAL_MILLISECONDS);
-                progress = engine.GetProgress();
-            }
-
-            return progress;
         }
 
         private void ShowProgress(OperationProgress progress)

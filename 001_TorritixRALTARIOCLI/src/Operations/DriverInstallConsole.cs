@@ -69,7 +69,10 @@ namespace Torritix.RALTARIO.CLI.Operations
             {
                 Torritix.Obviria.Update.Update engine = UpdateCliModel.Engine;
                 Guid operationId = engine.StartDriverLibraryInstall(UpdateCliModel.APPLICATION_NAME, _driverLibraryLocation, DriverInstalled);
-                OperationProgress progress = WaitForOperation(engine);
+                // Ctrl+C waits until the engine has stopped the operation.
+                UpdateCliModel.CancelWaitsForService = true;
+                OperationProgress progress = UpdateCliModel.WaitForOperation(ShowProgress, POLL_INTERVAL_MILLISECONDS);
+                ShowProgress(progress);
                 if (progress.IsCanceled)
                 {
                     CliLog.LogInfo("The driver install operation was canceled.", true, true);
@@ -97,30 +100,6 @@ namespace Torritix.RALTARIO.CLI.Operations
         }
 
         #region Private Methods
-
-        /// <summary>
-        /// Polls the operation until it ends, shows each stage it reaches and passes Ctrl+C on.
-        /// </summary>
-        private OperationProgress WaitForOperation(Torritix.Obviria.Update.Update engine)
-        {
-            bool cancelSent = false;
-            OperationProgress progress = engine.GetProgress();
-            ShowProgress(progress);
-            while (!progress.IsCompleted)
-            {
-                if (Program.IsCancellationRequested && !cancelSent)
-                {
-                    engine.Cancel(UpdateCliModel.APPLICATION_NAME);
-                    cancelSent = true;
-                }
-
-                Thread.Sleep(POLL_INTERVAL_MILLISECONDS);
-                progress = engine.GetProgress();
-                ShowProgress(progress);
-            }
-
-            return progress;
-        }
 
         /// <summary>
         /// Shows the stages up to the current one that were not shown yet, and the extraction's

@@ -169,7 +169,7 @@ namespace Torritix.RALTARIO.CLI.Operations
                 try
                 {
                     Guid operationId = _engine.StartScan(APPLICATION_NAME, CatalogLocation);
-                    progress = WaitForOperation();
+                    progress = WaitForOperation(polled => { }, POLL_INTERVAL_MILLISECONDS);
                     if (progress != null && progress.IsFaulted)
                     {
                         error = progress.Exception;
@@ -213,10 +213,11 @@ namespace Torritix.RALTARIO.CLI.Operations
         }
 
         /// <summary>
-        /// Polls the running operation until it ends and passes Ctrl+C on to it. Returns its last
-        /// progress, or null when the cancellation does not wait for the engine.
+        /// Polls the running operation until it ends, shows each progress it polls and passes
+        /// Ctrl+C on to it. Returns its last progress, or null when the cancellation does not wait
+        /// for the engine.
         /// </summary>
-        private static OperationProgress WaitForOperation()
+        internal static OperationProgress WaitForOperation(Action<OperationProgress> showProgress, int pollIntervalMilliseconds)
         {
             bool cancelSent = false;
             OperationProgress progress = _engine.GetProgress();
@@ -232,7 +233,8 @@ namespace Torritix.RALTARIO.CLI.Operations
                     }
                 }
 
-                Thread.Sleep(POLL_INTERVAL_MILLISECONDS);
+                showProgress(progress);
+                Thread.Sleep(pollIntervalMilliseconds);
                 progress = _engine.GetProgress();
             }
 
