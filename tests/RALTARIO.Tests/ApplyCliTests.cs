@@ -93,7 +93,7 @@ namespace RALTARIO.Tests
         public void BitLocker_IsSuspendedForTheBios_ByTheOptionElseTheStoredSetting(string stored, string option, string expected)
         {
             DateTime lastBoot = SimulatedComputer.Load(_cli.ComputerFile).LastBootTime;
-            string[] apply = { "/applyUpdates", _catalog, "-updateType=bios", "-reboot=enable" };
+            string[] apply = { "/applyUpdates", _catalog, "-updateType=bios", "-reboot=enable", "-outputLog=apply.log" };
 
             // The stored BIOS password is used when no encrypted one is given.
             (int code, string output) = _cli.Run(new[] { "/configure", "-downloadLocation=downloads", "-biosPassword=Obvi-5400", "-autoSuspendBitLocker=" + stored }
@@ -103,6 +103,8 @@ namespace RALTARIO.Tests
             Assert.Equal("BIOS-0A7F-150:" + expected, Results(output));
             // -reboot=enable restarts the computer only when the BIOS asked for it.
             Assert.Equal(expected == "RebootRequired", SimulatedComputer.Load(_cli.ComputerFile).LastBootTime != lastBoot);
+            // The password goes to the BIOS package, not into the log.
+            Assert.DoesNotContain("Obvi-5400", File.ReadAllText(Path.Combine(Path.GetDirectoryName(_cli.ComputerFile), "apply.log")));
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Torritix.GUI.Core.Extensions
 
         public static T LoadResource<T>(string resourceKey, Application application)
         {
-            return (T)application.FindResource(resourceKey);
+            return (T)application.TryFindResource(resourceKey);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Torritix.Obviria.Execution
                         StandardExecutionOutput = await output.ConfigureAwait(false);
                         string errorText = await error.ConfigureAwait(false);
                         ExitCode = process.ExitCode;
-                        _Logger.Debug(string.Format("[{0} {1}] exited with {2}. {3}", _startInfo.FileName, _startInfo.Arguments, ExitCode, errorText));
+                        _Logger.Debug(string.Format("[{0}] exited with {1}. {2}", _startInfo.FileName, ExitCode, errorText));
                     }
                 }
                 catch (Exception e)
