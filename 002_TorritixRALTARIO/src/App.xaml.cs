@@ -288,6 +288,7 @@ namespace Torritix.RALTARIO {
                 Thread.Sleep(RALTARIOCfg.StartupDelay);
             } catch (Exception ex) {
                 _Logger.Debug("OnStartup Error", ex);
+                Shutdown((int)ExitCode.InvalidSystem);
             }
         }
 
@@ -360,7 +361,7 @@ namespace Torritix.RALTARIO {
         private const String INVALID_ARGUMENTS = "Invalid Command Line Arguement";
 
         private static bool IsUserAdministrator() {
-            WindowsIdentity user = WindowsIdentity.GetCurrent();
+            using WindowsIdentity user = WindowsIdentity.GetCurrent();
             if (user != null) {
                 WindowsPrincipal principal = new WindowsPrincipal(user);
                 List<Claim> claims = new List<Claim>(principal.UserClaims);
@@ -373,7 +374,7 @@ namespace Torritix.RALTARIO {
             return false;
         }
         private static bool IsAppRunningInAdminMode() {
-            var identity = WindowsIdentity.GetCurrent(); // gets current @Identity representing user
+            using var identity = WindowsIdentity.GetCurrent(); // gets current @Identity representing user
             var principal = new WindowsPrincipal(identity);
             return principal.IsInRole(WindowsBuiltInRole.Administrator);
         }

@@ -53,6 +53,7 @@ namespace Torritix.Obviria.Scheduler
                 lock (_eventsLock)
                 {
                     _scheduledEvents = _eventStore.LoadOrCreate();
+                    _scheduledEventsBackup = _scheduledEvents.ConvertAll(o => (IScheduledEvent)o.Clone());
                 }
 
                 if (EventChanged != null)
@@ -63,6 +64,7 @@ namespace Torritix.Obviria.Scheduler
             // Loaded after subscribing: creating the file notifies the watcher, which stops for good
             // when it finds no handler.
             _scheduledEvents = _eventStore.LoadOrCreate();
+            _scheduledEventsBackup = _scheduledEvents.ConvertAll(o => (IScheduledEvent)o.Clone());
 
             // The timer is created but not started; only the instance that wins the named mutex in
             // Start runs it.
@@ -110,9 +112,8 @@ namespace Torritix.Obviria.Scheduler
                 {
                     UnlockTimer();
                     Trace.WriteLine(e);
+                    return false;
                 }
-                // Returns true even when starting the timer threw and the lock was released in the
-                // catch.
                 Trace.WriteLine("Scheduler started.");
                 return true;
             }
@@ -283,9 +284,9 @@ namespace Torritix.Obviria.Scheduler
             {
                 lock (_eventsLock)
                 {
-                    // Matches on EventID alone, so the appID argument only needs to be non-empty.
-                    // If no event has this ID, First throws and the method returns false.
-                    IScheduledEvent evt = _scheduledEvents.First(o => o.EventID == eventID);
+                    // Matches the appID and the EventID. If the app has no event with this ID, First
+                    // throws and the method returns false.
+                    IScheduledEvent evt = _scheduledEvents.First(o => o.AppID.Equals(appID) && o.EventID == eventID);
 
                     _scheduledEvents.Remove(evt);
                     // The removal is written to disk. If the save fails, UpdateEventStore restores
@@ -358,9 +359,9 @@ namespace Torritix.Obviria.Scheduler
 
                 lock (_eventsLock)
                 {
-                    // The lookup is by EventID only, so registering an existing ID under another
-                    // appID moves that event to the new app.
-                    ScheduledEvent existingEvent = (ScheduledEvent)FindExistingEvent(eventID);
+                    // The lookup is by appID and EventID, so another app's event with the same ID
+                    // stays as it is.
+                    ScheduledEvent existingEvent = (ScheduledEvent)FindExistingEvent(appID, eventID);
 
                     if (existingEvent != null)
                     {
@@ -410,7 +411,7 @@ namespace Torritix.Obviria.Scheduler
 
         /// <summary>
         /// On success, snapshots clones of the list as the rollback point. On failure, the list is
-        /// restored from the last good snapshot.
+        /// restored from the last good snapshot: the last saved or loaded list.
         /// </summary>
         private bool UpdateEventStore()
         {
@@ -422,8 +423,6 @@ namespace Torritix.Obviria.Scheduler
             }
             catch (Exception e)
             {
-                // Before any successful save the backup is null. In that case this line throws
-                // into the caller's catch block.
                 _scheduledEvents = _scheduledEventsBackup.ConvertAll(o => (IScheduledEvent)o.Clone());
                 Trace.WriteLine(e);
             }
@@ -431,11 +430,11 @@ namespace Torritix.Obviria.Scheduler
             return false;
         }
 
-        private IScheduledEvent FindExistingEvent(int eventID)
+        private IScheduledEvent FindExistingEvent(string appID, int eventID)
         {
             try
             {
-                IScheduledEvent existingEvent = _scheduledEvents.First(o => o.EventID == eventID);
+                IScheduledEvent existingEvent = _scheduledEvents.First(o => o.AppID.Equals(appID) && o.EventID == eventID);
 
                 return existingEvent;
             }
@@ -458,6 +457,12 @@ namespace Torritix.Obviria.Scheduler
         {
             // Restores the one-minute period after the short first tick set by Start.
             _timer.Interval = TIMER_INTERVAL;
+
+            // With no handler attached, a due event is left due until one is.
+            if (EventExpired == null)
+            {
+                return;
+            }
 
             lock (_eventsLock)
             {
@@ -494,13 +499,13 @@ namespace Torritix.Obviria.Scheduler
                                 Trace.WriteLine(string.Format("Event [{0}]", scheduledEvent.EventID));
 
                                 // Records the trigger and saves before raising, so another process
-                                // does not fire the same occurrence again.
+                                // does not fire the same occurrence again; a failed save raises
+                                // nothing and leaves the event due.
                                 scheduledEvent.LastTriggeredTime = now;
-                                UpdateEventStore();
-
-                                // Throws NullReferenceException when no handler is attached. The
-                                // catch below only logs it, after the trigger was already saved.
-                                EventExpired(this, new SchedulerEventArg(scheduledEvent, now - scheduledEvent.ExactTime.Value));
+                                if (UpdateEventStore())
+                                {
+                                    EventExpired(this, new SchedulerEventArg(scheduledEvent, now - scheduledEvent.ExactTime.Value));
+                                }
                             }
                         }
                         else
@@ -523,9 +528,10 @@ namespace Torritix.Obviria.Scheduler
                                 Trace.WriteLine(string.Format("Event [{0}]", scheduledEvent.EventID));
 
                                 scheduledEvent.LastTriggeredTime = now;
-                                UpdateEventStore();
-
-                                EventExpired(this, new SchedulerEventArg(scheduledEvent, now - expectedCheckpoint));
+                                if (UpdateEventStore())
+                                {
+                                    EventExpired(this, new SchedulerEventArg(scheduledEvent, now - expectedCheckpoint));
+                                }
                             }
                         }
                     }
@@ -643,9 +649,14 @@ namespace Torritix.Obviria.Scheduler
         {
             try
             {
-                // A zero timeout returns false immediately if another process holds the mutex. An
-                // abandoned mutex raises an exception here, so the lock is reported as not taken.
+                // A zero timeout returns false immediately if another process holds the mutex.
                 return _timerLock.WaitOne(0, false);
+            }
+            catch (AbandonedMutexException e)
+            {
+                // Its last owner ended without releasing it; this thread owns it now.
+                Trace.WriteLine(e);
+                return true;
             }
             catch (Exception e)
             {

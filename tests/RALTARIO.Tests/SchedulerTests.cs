@@ -104,16 +104,19 @@ namespace RALTARIO.Tests
         }
 
         [Fact]
-        public void ReregisteringAnIdReplacesTheEventAndRestartsItsSchedule()
+        public void ReregisteringAnIdReplacesTheAppsEventAndRestartsItsSchedule()
         {
             DateTime now = DateTime.Now;
-            WriteDataFile(new EventNode { AppID = "Old", EventID = 1, RecurrenceType = RecurrenceType.Weekly, DayOfWeek = DayOfWeek.Monday, CreateTime = now.AddDays(-30), LastTriggeredTime = now.AddDays(-1) });
+            WriteDataFile(
+                new EventNode { AppID = "Other", EventID = 1, RecurrenceType = RecurrenceType.Monthly, Day = 15, CreateTime = now.AddDays(-30) },
+                new EventNode { AppID = "App", EventID = 1, RecurrenceType = RecurrenceType.Weekly, DayOfWeek = DayOfWeek.Monday, CreateTime = now.AddDays(-30), LastTriggeredTime = now.AddDays(-1) });
 
             using IScheduler scheduler = Scheduler.GetScheduler(_dataFile);
-            scheduler.RegisterEveryNumberOfDaysEvent("New", 1, 3, new TimeSpan(4, 0, 0));
+            scheduler.RegisterEveryNumberOfDaysEvent("App", 1, 3, new TimeSpan(4, 0, 0));
 
-            Assert.Empty(scheduler.GetEvents("Old"));
-            IScheduledEvent evt = Assert.Single(scheduler.GetEvents("New"));
+            // Another app's event with the same ID stays as it was.
+            Assert.Equal(15, Assert.Single(scheduler.GetEvents("Other")).Day);
+            IScheduledEvent evt = Assert.Single(scheduler.GetEvents("App"));
             Assert.Equal(RecurrenceType.EveryNumberOfDays, evt.RecurrenceType);
             Assert.Equal(3, evt.DayInterval);
             Assert.Null(evt.DayOfWeek);
@@ -132,11 +135,62 @@ namespace RALTARIO.Tests
 
                 Assert.True(scheduler.DeregisterEvent("App", 1));
                 Assert.False(scheduler.DeregisterEvent("App", 1));
+                Assert.False(scheduler.DeregisterEvent("Other", 2));
                 Assert.Equal(2, Assert.Single(scheduler.GetEvents("App")).EventID);
             }
 
             using IScheduler reopened = Scheduler.GetScheduler(_dataFile);
             Assert.Equal(2, Assert.Single(reopened.GetEvents("App")).EventID);
+        }
+
+        [Fact]
+        public void AFailedSaveLeavesTheEventsAsLastLoaded()
+        {
+            using IScheduler scheduler = Scheduler.GetScheduler(_dataFile);
+            // Another handle holding the data file makes the save fail.
+            using (new FileStream(_dataFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Null(scheduler.RegisterWeeklyEvent("App", 1, DayOfWeek.Monday, TimeSpan.Zero));
+            }
+
+            Assert.Empty(scheduler.GetEvents("App"));
+        }
+
+        [Theory]
+        [InlineData("no handler")]
+        [InlineData("data file held")]
+        public void ADueEventThatCannotBeDeliveredStaysDue(string kind)
+        {
+            DateTime now = DateTime.Now;
+            WriteDataFile(OneTime(1, now.AddHours(-1), now.AddHours(-2), null));
+            using IScheduler scheduler = Scheduler.GetScheduler(_dataFile);
+            ConcurrentQueue<int> ids = new ConcurrentQueue<int>();
+            if (kind == "data file held")
+            {
+                scheduler.EventExpired += (sender, e) => ids.Enqueue(e.ScheduledEvent.EventID);
+            }
+
+            using (kind == "data file held" ? new FileStream(_dataFile, FileMode.Open, FileAccess.Read, FileShare.None) : null)
+            {
+                Assert.True(scheduler.Start());
+                // The first check comes within about a second.
+                Thread.Sleep(2500);
+            }
+
+            Assert.Empty(ids);
+            Assert.Null(Assert.Single(scheduler.GetEvents("App")).LastTriggeredTime);
+        }
+
+        [Fact]
+        public void StartTakesOverFromAnInstanceThatEndedWithoutStopping()
+        {
+            using IScheduler previous = Scheduler.GetScheduler(_dataFile);
+            Thread ended = new Thread(() => previous.Start());
+            ended.Start();
+            ended.Join();
+
+            using IScheduler scheduler = Scheduler.GetScheduler(_dataFile);
+            Assert.True(scheduler.Start());
         }
 
         [Fact]

@@ -296,6 +296,7 @@ namespace Torritix.Obviria.Scheduler.Storage
         public void Dispose()
         {
             _fileWatcher.Dispose();
+            _fileLock.Dispose();
         }
     }
 }
