@@ -46,6 +46,15 @@ namespace RALTARIO.Tests
         }
 
         [Fact]
+        public void GetSystemUpdates_PassesOverAnApplicationWithoutComponentType()
+        {
+            DupCatalogAnalyzer analyzer = Analyzer(Component("U1", "2.0", "DRVR", "<Device ComponentID='159'/>"),
+                "<Device ComponentID='159'><Application Display='Tool' Version='1.0'/><Application ComponentType='DRVR' Display='App' Version='1.0'/></Device>");
+
+            Assert.Equal("U1", analyzer.GetSystemUpdates(null, null).Single().ReleaseID);
+        }
+
+        [Fact]
         public void GetSystemUpdates_KeepsOnlyTheNewestVersionOfAPackage()
         {
             string device = "<Device ComponentID='159'/>";

@@ -1039,6 +1039,10 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
                         result.ComponentID = inventoryDevice.ComponentID;
                         foreach (var application in inventoryDevice.DeviceApplications)
                         {
+                            // As in the PCI path, applications without a ComponentType are
+                            // skipped.
+                            if (string.IsNullOrEmpty(application.ComponentType)) continue;
+
                             if (IsComponentApplicable(compareVersion, application, component))
                             {
                                 var DUPAppVersion = GetIcAppVersion(application);
