@@ -75,7 +75,8 @@ namespace Torritix.Obviria.Update
             // Initialize
             InitializeEncodingInfo(FileFormat.UTF16);
             // The stream always starts at the declaration state; ReadActivityLogStream moves it
-            // forward one state at a time and never goes back.
+            // forward one state at a time (a log without entries skips to the end) and never goes
+            // back.
             _ProcessingState  = ProcessingState.XmlDeclarationLine;
             _XmlStringBuilder = new StringBuilder();
 
@@ -307,7 +308,8 @@ namespace Torritix.Obviria.Update
                         case ProcessingState.LogEntriesElementStartNode:
                         {
                             _XmlStringBuilder.Append(GetLogEntriesElementStartNode());
-                            _ProcessingState = ProcessingState.LogEntryElements;
+                            // A self-closed <LogEntries /> has no entries and no end tag.
+                            _ProcessingState = _XmlReader.IsEmptyElement ? ProcessingState.EndOfFile : ProcessingState.LogEntryElements;
                             break;
                         }
 
@@ -483,7 +485,7 @@ namespace Torritix.Obviria.Update
             }
         }
 
-        // The activity log file should be always <LogEntries Language="English" Date="yyyy-mm-dd" LogFormat="Info" PackageType="System"> or <LogEntries>
+        // The activity log file should be always <LogEntries Language="English" Date="yyyy-mm-dd" LogFormat="Info" PackageType="System"> or <LogEntries> (or <LogEntries /> with no entries)
         private string GetLogEntriesElementStartNode()
         {
             // Move to the next non-whitespace node
@@ -509,7 +511,7 @@ namespace Torritix.Obviria.Update
             // Returns the reader to the element so the next Read continues into the child nodes,
             // not from an attribute.
             _XmlReader.MoveToElement();
-            logEntriesElementBuilder.Append(">");
+            logEntriesElementBuilder.Append(_XmlReader.IsEmptyElement ? " />" : ">");
 
             return logEntriesElementBuilder.ToString();
         }
@@ -635,7 +637,7 @@ namespace Torritix.Obviria.Update
         private enum FileFormat       { UTF8, UTF16 }
         /// <summary>
         /// Declared in processing order; each state is visited once, except LogEntryElements, which
-        /// repeats once per entry.
+        /// repeats once per entry (a self-closed LogEntries visits neither it nor the stop node).
         /// </summary>
         private enum ProcessingState  { XmlDeclarationLine, LogEntriesElementStartNode, LogEntryElements, LogEntriesElementStopNode, EndOfFile }
 

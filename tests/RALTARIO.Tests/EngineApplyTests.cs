@@ -316,6 +316,14 @@ namespace RALTARIO.Tests
             Assert.Equal(EngineApplyTests.ReadAll(update.UpdateHistoryGetStream(), 4096), EngineApplyTests.ReadAll(update.UpdateHistoryGetStream(), 7));
         }
 
+        [Fact]
+        public void History_OfALogWithoutEntriesIsEmpty()
+        {
+            File.WriteAllText(ServiceCfg.ActivityLogPathName, "<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<LogEntries />", Encoding.Unicode);
+
+            Assert.Empty(EngineApplyTests.Names(EngineApplyTests.ReadAll(new Update().UpdateHistoryGetStream(), 4096)));
+        }
+
         private static void Entry(string appName, CustomLevel level, string type, string status, string name, DateTime time)
         {
             ActivityLogWriter.Append(ServiceCfg.ActivityLogPathName, appName, "Tests", level, "message", time, type, status, name, "DRVR", "1.0");
