@@ -137,9 +137,7 @@ namespace Torritix.Obviria.Update
 
         public override void Flush()
         {
-            // Flush throws rather than doing nothing, so callers that flush read-only streams will
-            // fail here.
-            throw new NotSupportedException();
+            // Nothing is written to this read-only stream, so there is nothing to flush.
         }
 
         /// <summary>
@@ -395,6 +393,12 @@ namespace Torritix.Obviria.Update
                 // With an odd remainder in UTF-16, e.g. 61 bytes wanted, only 30 characters (60
                 // bytes) are written.
                 int numCharToCopy = desiredNumBytes / _BytesPerCharacter;
+                // A surrogate pair is not split: its high half waits with the low half for the
+                // next read.
+                if (numCharToCopy > 0 && char.IsHighSurrogate(_XmlStringBuilder[numCharToCopy - 1]))
+                {
+                    numCharToCopy--;
+                }
                 _GetBytesHandler(_XmlStringBuilder.ToString(), 0, numCharToCopy, buffer, bufferIndex);
 
                 // Adds the bytes actually written; with UTF-16 and an odd count the last byte of
@@ -546,11 +550,12 @@ namespace Torritix.Obviria.Update
                     throw new FileFormatException("'LogEntry' start node not found where expected in the activity log file");
                 }
 
-                logEntryElementBuilder.Append(string.Format("<{0}>", _XmlReader.Name));
+                // An empty entry is written self-closed; it has no content and no end tag to read.
+                logEntryElementBuilder.Append(string.Format(_XmlReader.IsEmptyElement ? "<{0} />" : "<{0}>", _XmlReader.Name));
 
                 // Copies only elements, text and end tags; attributes and comments inside an entry
                 // are dropped.
-                bool foundLogEntryEndElementNode = false;
+                bool foundLogEntryEndElementNode = _XmlReader.IsEmptyElement;
                 while (!foundLogEntryEndElementNode)
                 {
                     if (!_XmlReader.Read())
