@@ -178,7 +178,7 @@ namespace Torritix.Obviria.Update.Operations
                 bool exitLoop = false;
                 // The loop bound grows with the number of .inf files, because one installer pass
                 // may install only some packages. GetFiles throws if the folder is missing; the
-                // outer catch then logs it and records no result.
+                // outer catch then logs it and records the driver as not installed.
                 int totalInfsInSysModPath = Directory.GetFiles(driverInfo.DriverFilePath, "*.inf", SearchOption.AllDirectories).Length;
                 // Two extra passes, so with 3 .inf files the installer runs up to 5 times.
                 int sleepStartEnd = 2; //We need to run DPInst twice, at least, regardless of any check.
@@ -289,6 +289,11 @@ namespace Torritix.Obviria.Update.Operations
             catch (Exception ex)
             {
                 _Logger.Info(String.Format("### Exception of type {0} was thrown ###\r\n{1}", ex.GetType().FullName, ex));
+                // The driver is still recorded, as not installed, so its failure is counted.
+                if (!reInstall)
+                {
+                    InstallResults.Add(new DriverInstallResult(driverInfo.DeviceDescription, false, false, false));
+                }
             }
         }
 

@@ -116,7 +116,8 @@ namespace Torritix.Obviria.Update.Operations
                 ProgressState.Completion = 0.3f + 0.7f * ProgressState.StageCompletion;
             }
 
-            // An exception thrown here is logged by InstallAll and drops this driver's result.
+            // An exception thrown here is logged by InstallAll and records this driver as not
+            // installed.
             if (_driverInstalled != null)
             {
                 _driverInstalled(progress.InstallResult);

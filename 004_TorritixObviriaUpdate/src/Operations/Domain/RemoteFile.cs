@@ -280,12 +280,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
             }
 
             // Fallback: count listing lines that begin with "<cabFile>: ", compared
-            // case-insensitively. Zero matches yields 0, and then progress divides by zero.
+            // case-insensitively. Zero matches leave allcount as it is.
             var lineHeader = cabFile + ": ";
             var parsedCount = lines.Count(o => o.StartsWith(lineHeader, StringComparison.InvariantCultureIgnoreCase));
-            // Count() never returns a negative value, so this branch always runs once it is
-            // reached.
-            if (parsedCount >= 0)
+            if (parsedCount > 0)
             {
                 allcount = parsedCount;
             }

@@ -42,10 +42,10 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
                 if (catalogType == ClientCatalogType.Pdk || catalogType == ClientCatalogType.CustomPdk)
                 {
                     availableUpdates = XmlSerialized.LoadFromFile<DupCatalogManifest>(catalogPath);
-                    availableUpdates.FilePath = catalogPath;
-                    // A null or empty SoftwareComponents list counts as no catalog, so the caller
-                    // gets a new empty manifest with no FilePath set.
-                    hasPldkCat = availableUpdates.SoftwareComponents?.Count > 0;
+                    availableUpdates?.FilePath = catalogPath;
+                    // A null result or a null or empty SoftwareComponents list counts as no catalog,
+                    // so the caller gets a new empty manifest with no FilePath set.
+                    hasPldkCat = availableUpdates?.SoftwareComponents?.Count > 0;
                 }
 
                 //read ISV catalog

@@ -1319,7 +1319,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
             }
             if (applicableComponents.Count == 0)
             {
-                throw new ArgumentException(nameof(applicableComponents), "No components found to process");
+                throw new ArgumentException("No components found to process", nameof(applicableComponents));
             }
 
             AddReportMessage($"Building dependency information for the components ...");
@@ -1328,6 +1328,9 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
             // look prerequisites up only among the components passed to this call. Components
             // outside this list never become nodes, even when the catalog knows them.
             _componentsToProcess = new List<ComponentInfo>(applicableComponents);
+
+            // Emptied first, so a later call does not keep the components of an earlier one.
+            SystemComponentsAndCatalogPrereqs.Clear();
 
             // _systemComponents is static and is set by GetSystemUpdates. This step therefore
             // depends on GetSystemUpdates having run earlier in the process.
