@@ -394,8 +394,8 @@ namespace Torritix.Obviria.Update
                 // bytes) are written.
                 int numCharToCopy = desiredNumBytes / _BytesPerCharacter;
                 // A surrogate pair is not split: its high half waits with the low half for the
-                // next read.
-                if (numCharToCopy > 0 && char.IsHighSurrogate(_XmlStringBuilder[numCharToCopy - 1]))
+                // next read, unless the read would then return nothing, which means the end.
+                if (numCharToCopy > 0 && char.IsHighSurrogate(_XmlStringBuilder[numCharToCopy - 1]) && (numCharToCopy > 1 || bufferCount > 0))
                 {
                     numCharToCopy--;
                 }
