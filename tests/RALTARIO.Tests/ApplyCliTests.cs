@@ -9,7 +9,7 @@ using Xunit;
 namespace RALTARIO.Tests
 {
     /// <summary>
-    /// Runs /applyUpdates (job C4) in the built command-line program on copies of the stand-in
+    /// Runs /applyUpdates in the built command-line program on copies of the stand-in
     /// computer with the stand-in repository; packages are downloaded into the run's folder.
     /// </summary>
     public class ApplyCliTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace RALTARIO.Tests
 {
     /// <summary>
-    /// Runs /configure (job C6) in the built command-line program, with ScanCliTests' runner (a
+    /// Runs /configure in the built command-line program, with ScanCliTests' runner (a
     /// settings folder and stand-in computer of its own).
     /// </summary>
     public class ConfigureCliTests : IDisposable

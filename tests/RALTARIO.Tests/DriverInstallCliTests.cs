@@ -8,7 +8,7 @@ using Xunit;
 namespace RALTARIO.Tests
 {
     /// <summary>
-    /// Runs /driverInstall (job C5) in the built command-line program on the stand-in computer,
+    /// Runs /driverInstall in the built command-line program on the stand-in computer,
     /// with a cab made by gcab from stubs/driverlibrary/Obvi5400 and stubs/bin/expand.exe on PATH.
     /// </summary>
     [Collection("Engine")] // PATH is process-wide and EngineDriverLibraryTests sets it too.

@@ -14,7 +14,7 @@ using Xunit;
 namespace RALTARIO.Tests
 {
     /// <summary>
-    /// Runs /scan (job C3) in the built command-line program on the stand-in computer and catalog.
+    /// Runs /scan in the built command-line program on the stand-in computer and catalog.
     /// </summary>
     public class ScanCliTests : IDisposable
     {
@@ -168,7 +168,7 @@ namespace RALTARIO.Tests
                 UseShellExecute = false,
                 WorkingDirectory = _folder
             };
-            start.ArgumentList.Add(Path.Combine(_root, "001_TorritixRALTARIOCLI", "bin", _output.Parent.Name, "net10.0", "Torritix.RALTARIO.CLI.dll"));
+            start.ArgumentList.Add(Path.Combine(_root, "Torritix.RALTARIO.CLI", "bin", _output.Parent.Name, "net10.0", "Torritix.RALTARIO.CLI.dll"));
             foreach (string arg in args)
             {
                 start.ArgumentList.Add(arg);

@@ -11,7 +11,7 @@ using Xunit;
 namespace RALTARIO.Tests
 {
     /// <summary>
-    /// Job L1: the scheduler as a caller uses it, on a data file of its own in a temporary folder.
+    /// The scheduler as a caller uses it, on a data file of its own in a temporary folder.
     /// </summary>
     public class SchedulerTests : IDisposable
     {
