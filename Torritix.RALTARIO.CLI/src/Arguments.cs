@@ -313,28 +313,28 @@ namespace Torritix.RALTARIO.CLI
 
             // Positions of every command token, for example ["/a","-x","/b","-y","-z"] gives [0,
             // 2].
-            int[] Index = givenArgs.Select((value, index) => value.StartsWith(splitChar) ? index : -1)
+            int[] commandPositions = givenArgs.Select((value, index) => value.StartsWith(splitChar) ? index : -1)
                                    .Where(index => index != -1).ToArray();
 
-            string[] cMuArgs = givenArgs;
+            string[] remainingArgs = givenArgs;
             int len = 0;
 
             // Each pass takes the tokens up to the next command and then drops them from the front
-            // of cMuArgs, so the current command always sits at index 0; the last command takes
-            // whatever remains.
-            for (int cnt = 0; cnt < Index.Length; cnt++)
+            // of remainingArgs, so the current command always sits at index 0; the last command
+            // takes whatever remains.
+            for (int cnt = 0; cnt < commandPositions.Length; cnt++)
             {
-                if (cnt + 1 < Index.Length)
+                if (cnt + 1 < commandPositions.Length)
                 {
-                    len = Index[cnt + 1] - Index[cnt];
+                    len = commandPositions[cnt + 1] - commandPositions[cnt];
                     // With positions [0, 2], len is 2 and the first group is ["/a","-x"], leaving
                     // ["/b","-y","-z"] as the last group.
-                    splitArgList.Add((from value in cMuArgs select value).Take(len).ToArray());
-                    cMuArgs = RemoveElements(cMuArgs, 0, len);
+                    splitArgList.Add((from value in remainingArgs select value).Take(len).ToArray());
+                    remainingArgs = RemoveElements(remainingArgs, 0, len);
                 }
                 else
                 {
-                    splitArgList.Add(cMuArgs);
+                    splitArgList.Add(remainingArgs);
                 }
             }
 
