@@ -864,10 +864,10 @@ namespace Torritix.RALTARIO.CLI
             detailedErrorMessage = null;
 
             // The leading dash is removed so the name can be compared with the option constants.
-            string jsonOption = option.Substring(1).ToLowerInvariant();
+            string optionName = option.Substring(1).ToLowerInvariant();
 
             // For some options, a value is optional, so we don't check for null 'value' here  
-            if ((value == null) && (IsValueRequired(jsonOption)))
+            if ((value == null) && (IsValueRequired(optionName)))
             {
                 detailedErrorMessage = string.Format("The option '{0}' is missing a value.", option);
                 return false;
@@ -876,7 +876,7 @@ namespace Torritix.RALTARIO.CLI
             // Used only by the catalog location and update filter cases.
             UpdateConfigureSettings uc = new UpdateConfigureSettings();
 
-            switch (jsonOption)
+            switch (optionName)
             {
                 case OPTION_ADR:                    // Options requiring enable/disable 
                 case OPTION_REBOOT:
