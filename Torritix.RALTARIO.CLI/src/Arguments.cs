@@ -1317,8 +1317,8 @@ namespace Torritix.RALTARIO.CLI
                 // Apart from -outputlog and -silent, a settings option must stand alone, for
                 // example -importsettings with -silent passes but with -cataloglocation it does
                 // not.
-                var ignoreOptions = inputOptions.Except(SharedCommandOptions).ToList();
-                if (ignoreOptions.Count > 1 && ignoreOptions.Contains(opt))
+                var nonSharedOptions = inputOptions.Except(SharedCommandOptions).ToList();
+                if (nonSharedOptions.Count > 1 && nonSharedOptions.Contains(opt))
                 {
                     return true;
                 }
