@@ -85,12 +85,12 @@ namespace Torritix.RALTARIO.CLI.Operations
                     return;
                 }
 
-                bool loggedMessage = true;
-                while (_updateCliModel.CheckIfServiceBusy(loggedMessage))
+                bool logBusyMessage = true;
+                while (_updateCliModel.CheckIfServiceBusy(logBusyMessage))
                 {
-                    if (loggedMessage)
+                    if (logBusyMessage)
                     {
-                        loggedMessage = false;
+                        logBusyMessage = false;
                         CliLog.LogInfo(string.Format("{0} is busy. Waiting for service to be available...", "TorritixClientManagementService"), false, true);
                     }
                 }

@@ -126,14 +126,14 @@ namespace Torritix.RALTARIO.CLI.Operations
                 {
                     // Starts true so the busy message is written only once, on the first busy
                     // poll, and not on every pass of the wait loop.
-                    bool loggedMessage = true;
+                    bool logBusyMessage = true;
 
                     // Wait while the service is busy
-                    while (_updateCliModel.CheckIfServiceBusy(loggedMessage))
+                    while (_updateCliModel.CheckIfServiceBusy(logBusyMessage))
                     {
-                        if (loggedMessage == true)
+                        if (logBusyMessage == true)
                         {
-                            loggedMessage = false;
+                            logBusyMessage = false;
                             CliLog.LogInfo(String.Format("{0} is busy. Waiting for service to be available...", "TorritixClientManagementService"), false, true);
                         }
                     }
