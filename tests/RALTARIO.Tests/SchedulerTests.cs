@@ -22,7 +22,7 @@ namespace RALTARIO.Tests
 
         public SchedulerTests()
         {
-            _folder = Path.Combine(Path.GetTempPath(), "raltario-l1-" + Guid.NewGuid().ToString("N"));
+            _folder = Path.Combine(Path.GetTempPath(), "raltario-scheduler-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_folder);
             _dataFile = Path.Combine(_folder, "events.xml");
         }
