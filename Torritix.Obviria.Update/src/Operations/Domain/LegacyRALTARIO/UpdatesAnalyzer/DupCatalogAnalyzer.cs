@@ -352,7 +352,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
                 // the input order. The shared list is written to only under the lock.
                 Parallel.ForEach(listComponents, (catalogComponent) =>
                 {
-                        if (!IsCatalogNewerThanInventory(catalogComponent, inventoryDevices))
+                        if (!IsComponentOrNewerInstalled(catalogComponent, inventoryDevices))
                         {
                             // thread safe appending.
                             lock (sync)
@@ -383,7 +383,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
         ///<param name="catalogComponent">Software component information.</param>
         /// <param name="inventoryDevices">The System Inventory</param>
         /// <returns>Comparison result.</returns>
-        private static bool IsCatalogNewerThanInventory(SoftwareComponent catalogComponent, List<InvColDevice> inventoryDevices)
+        private static bool IsComponentOrNewerInstalled(SoftwareComponent catalogComponent, List<InvColDevice> inventoryDevices)
         {
             foreach (var device in catalogComponent.SupportedDevices.Devices)
             {
@@ -1163,10 +1163,10 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyRALTARIO.UpdatesAnalyz
         private bool IsComponentApplicable(bool isVersionConsidered, InvColApplication invApp, SoftwareComponent catalogComp)
         {
             var icAppVersion = GetIcAppVersion(invApp);
-            var componentIdMatches = string.Equals(invApp.ComponentType, catalogComp.ComponentType.Value, StringComparison.InvariantCultureIgnoreCase);
+            var componentTypeMatches = string.Equals(invApp.ComponentType, catalogComp.ComponentType.Value, StringComparison.InvariantCultureIgnoreCase);
             //Check if inventory component is a driver and catalog is an ISV driver
             bool bothDriver = invApp.ComponentType.ToUpperInvariant() == COMPONENT_TYPE_DRIVER && catalogComp.ComponentType.Value.ToUpperInvariant() == COMPONENT_TYPE_ISVDRIVER;
-            bool isComponentApplicable = componentIdMatches || bothDriver;
+            bool isComponentApplicable = componentTypeMatches || bothDriver;
             // When versions are ignored, as for forced updates, only the component type has to
             // match.
             if (!isVersionConsidered)
