@@ -181,7 +181,7 @@ namespace Torritix.Obviria.Update.Operations
                 // outer catch then logs it and records the driver as not installed.
                 int totalInfsInSysModPath = Directory.GetFiles(driverInfo.DriverFilePath, "*.inf", SearchOption.AllDirectories).Length;
                 // Two extra passes, so with 3 .inf files the installer runs up to 5 times.
-                int sleepStartEnd = 2; //We need to run DPInst twice, at least, regardless of any check.
+                int minimumPasses = 2; //We need to run DPInst twice, at least, regardless of any check.
 
                 //Get Backup of Driver log file
                 if (File.Exists(_dpinstLogPath))
@@ -200,7 +200,7 @@ namespace Torritix.Obviria.Update.Operations
                 {
                     // Stops early once a pass returns the same exit code as the one before and
                     // installs nothing new. Otherwise it stops when the bound is reached.
-                    while (!exitLoop && dpinstIterativeCallCount <= (totalInfsInSysModPath + sleepStartEnd))
+                    while (!exitLoop && dpinstIterativeCallCount <= (totalInfsInSysModPath + minimumPasses))
                     {
                         InvokeDpInst(driverInfo, reInstall, out failedDvrPkgs, out copiedDrvrPkgs, ref installedDrvrPkgs, ref iterativeDriverInstallTotalFails, ref previousExitCode, ref isDrvrRebootRequired, ref dpintConsoleLog, ref dpinstIterativeCallCount, ref exitLoop);
                     }
@@ -217,7 +217,7 @@ namespace Torritix.Obviria.Update.Operations
                 else
                 {
                     // A reinstall always runs exactly two passes and ignores the early-exit rule.
-                    while (dpinstIterativeCallCount <= sleepStartEnd)
+                    while (dpinstIterativeCallCount <= minimumPasses)
                     {
                         InvokeDpInst(driverInfo, reInstall, out failedDvrPkgs, out copiedDrvrPkgs, ref installedDrvrPkgs, ref iterativeDriverInstallTotalFails, ref previousExitCode, ref isDrvrRebootRequired, ref dpintConsoleLog, ref dpinstIterativeCallCount, ref exitLoop);
                     }
