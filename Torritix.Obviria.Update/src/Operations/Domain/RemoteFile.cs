@@ -50,28 +50,28 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
             // Blocks on the async factory call; any fault surfaces as an AggregateException from
             // .Result.
-            var transferManager = FileTransferManagerFactory.GetTransferManager(appName).CreateOperationAsync(remote, local, null).Result;
+            var transferOperation = FileTransferManagerFactory.GetTransferManager(appName).CreateOperationAsync(remote, local, null).Result;
             if (proxyInfo?.Address != null)
             {
-                transferManager.Proxy = new WebProxy(proxyInfo.Address);
+                transferOperation.Proxy = new WebProxy(proxyInfo.Address);
                 var pc = proxyInfo.Credential;
                 if (pc != null)
                 {
-                    transferManager.Proxy.Credentials = new NetworkCredential(pc.UserName, pc.Password, pc.Domain);
+                    transferOperation.Proxy.Credentials = new NetworkCredential(pc.UserName, pc.Password, pc.Domain);
                 }
             }
-            transferManager.MinimumRetryDelay = ForegroundDownloadRetryDelay;
+            transferOperation.MinimumRetryDelay = ForegroundDownloadRetryDelay;
             // NoProgressTimeout is 3600 when useLongTimeOut is set and 30 otherwise, in whatever
             // unit the transfer manager uses.
-            transferManager.NoProgressTimeout = useLongTimeOut ? LongJobTimeout : ShortJobTimeout;
-            _Logger.Debug($"Downloading [{remote}] to [{local}]. NoProgressTimeout [{transferManager.NoProgressTimeout}] MinimumRetryDelay [{transferManager.MinimumRetryDelay}]");
+            transferOperation.NoProgressTimeout = useLongTimeOut ? LongJobTimeout : ShortJobTimeout;
+            _Logger.Debug($"Downloading [{remote}] to [{local}]. NoProgressTimeout [{transferOperation.NoProgressTimeout}] MinimumRetryDelay [{transferOperation.MinimumRetryDelay}]");
 
-            transferManager.Start();
+            transferOperation.Start();
             // The loop ends on Completed, Failed, Cancelled or Paused.
-            while (transferManager.TransferStatus != TransferOperationStatus.Completed &&
-                   transferManager.TransferStatus != TransferOperationStatus.Failed &&
-                   transferManager.TransferStatus != TransferOperationStatus.Cancelled &&
-                   transferManager.TransferStatus != TransferOperationStatus.Paused)
+            while (transferOperation.TransferStatus != TransferOperationStatus.Completed &&
+                   transferOperation.TransferStatus != TransferOperationStatus.Failed &&
+                   transferOperation.TransferStatus != TransferOperationStatus.Cancelled &&
+                   transferOperation.TransferStatus != TransferOperationStatus.Paused)
             {
                 if (cancellationToken.HasValue)
                 {
@@ -79,7 +79,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
                     {
                         // Cancellation is checked only once per one-second poll, so a cancel can
                         // take up to about a second to take effect.
-                        transferManager.Cancel();
+                        transferOperation.Cancel();
                         break;
                     }
                 }
@@ -87,16 +87,16 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 {
                     // Called every poll with the live operation, so the caller can pause or cancel
                     // it; pausing also ends the loop and returns false.
-                    interruptFunction(transferManager);
+                    interruptFunction(transferOperation);
                 }
                 Thread.Sleep(1000);
             }
-            if (transferManager.Exception != null)
+            if (transferOperation.Exception != null)
             {
-                _Logger.Debug(transferManager.Exception);
+                _Logger.Debug(transferOperation.Exception);
             }
             // Only Completed counts as success; Failed, Cancelled and Paused return false.
-            if (transferManager.TransferStatus == TransferOperationStatus.Completed)
+            if (transferOperation.TransferStatus == TransferOperationStatus.Completed)
             {
                 _Logger.Debug($"Download complete.");
                 return true;
