@@ -424,21 +424,21 @@ namespace Torritix.RALTARIO {
                         SetArguementsToDefault();
                         Arguments.ParseCommandLine(e.Arguments, Current);
                         if (Arguments.argumentResult.ContainsKey("NewUpdatesToDownload")) {
-                            Current.NewUpdatesToDownload = (Boolean)Arguments.argumentResult["NewUpdatesToDownload"];
+                            Current.NewUpdatesToDownload = Arguments.argumentResult["NewUpdatesToDownload"];
                         } else if (Arguments.argumentResult.ContainsKey("NewUpdatesReadyToApply")) {
-                            Current.NewUpdatesReadyToApply = (Boolean)Arguments.argumentResult["NewUpdatesReadyToApply"];
+                            Current.NewUpdatesReadyToApply = Arguments.argumentResult["NewUpdatesReadyToApply"];
                         } else if (Arguments.argumentResult.ContainsKey("SystemRebootScheduled")) {
-                            Current.SystemRebootScheduled = (Boolean)Arguments.argumentResult["SystemRebootScheduled"];
+                            Current.SystemRebootScheduled = Arguments.argumentResult["SystemRebootScheduled"];
                         } else if (Arguments.argumentResult.ContainsKey("FirstScanAfterOOBE")) {
-                            Current.FirstScanAfterOOBE = (Boolean)Arguments.argumentResult["FirstScanAfterOOBE"];
+                            Current.FirstScanAfterOOBE = Arguments.argumentResult["FirstScanAfterOOBE"];
                         } else if (Arguments.argumentResult.ContainsKey("MeteredConnection")) {
-                            Current.MeteredConnection = (Boolean)Arguments.argumentResult["MeteredConnection"];
+                            Current.MeteredConnection = Arguments.argumentResult["MeteredConnection"];
                         } else if (Arguments.argumentResult.ContainsKey("UpdatesApplied")) {
-                            Current.UpdatesApplied = (Boolean)Arguments.argumentResult["UpdatesApplied"];
+                            Current.UpdatesApplied = Arguments.argumentResult["UpdatesApplied"];
                         } else if (Arguments.argumentResult.ContainsKey("UpdatesAppliedRequiresReboot")) {
-                            Current.UpdatesAppliedRequiresReboot = (Boolean)Arguments.argumentResult["UpdatesAppliedRequiresReboot"];
+                            Current.UpdatesAppliedRequiresReboot = Arguments.argumentResult["UpdatesAppliedRequiresReboot"];
                         } else if (Arguments.argumentResult.ContainsKey("BIOSUpdatesRequiresReboot")) {
-                            Current.BiosUpdatesRequiresReboot = (Boolean)Arguments.argumentResult["BIOSUpdatesRequiresReboot"];
+                            Current.BiosUpdatesRequiresReboot = Arguments.argumentResult["BIOSUpdatesRequiresReboot"];
                         } else {
                             _Logger.Info(INVALID_ARGUMENTS);
                             Current.Shutdown();
