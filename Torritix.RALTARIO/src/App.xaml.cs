@@ -160,17 +160,17 @@ namespace Torritix.RALTARIO {
 
             ResourceLookUps.SetupLocalization(Resources, Current, true);
             try {
-                var duCfgPathName = "RALTARIOCfg.xml";
+                var raltarioCfgPathName = "RALTARIOCfg.xml";
                 var commonCfgPathName = "Common.cfg";
                 
                 if (ApplicationRuntime.IsContainerized)
                 {
-                   GetUWPConfigurationPath(ref duCfgPathName, ref commonCfgPathName);
+                   GetUWPConfigurationPath(ref raltarioCfgPathName, ref commonCfgPathName);
                 }
 
                 ConfigManager.Configure(typeof(RALTARIOCfg),
                     new FirstReadLastWriteSelector(
-                        new XmlFileStorage(duCfgPathName),
+                        new XmlFileStorage(raltarioCfgPathName),
                         new RemoteRegistryStorage(REGISTRY_STORAGE_RALTARIO_CFG_LOCATION)), true);
 
                 ConfigManager.Configure(typeof(Torritix.Obviria.UserSettings.Configuration.Settings),
@@ -399,9 +399,9 @@ namespace Torritix.RALTARIO {
         /// In UWP Desktop bridge environment there are redirected read/write pathes for App Local folder.
         /// We need to update paths to cfg files when we read them.
         /// </summary>
-        private void GetUWPConfigurationPath(ref string duCfgPathName, ref string commonCfgPathName)
+        private void GetUWPConfigurationPath(ref string raltarioCfgPathName, ref string commonCfgPathName)
         {
-            duCfgPathName = Path.Combine(ApplicationData.Current.LocalFolder.Path, duCfgPathName);
+            raltarioCfgPathName = Path.Combine(ApplicationData.Current.LocalFolder.Path, raltarioCfgPathName);
             commonCfgPathName = Path.Combine(ApplicationData.Current.LocalFolder.Path, commonCfgPathName);
         }
 
