@@ -516,9 +516,9 @@ namespace Torritix.RALTARIO.ViewModels.Base
                 // value.
                 SetProperty(ref _useAuthentication, value, "UseAuthentication", "UseAuthenticationIsEnabled");
                 if (_useAuthentication)
-                    CustomerDetailsEnabled();
+                    AuthenticationDetailsEnabled();
                 else
-                    CustomerDetailsDisabled();
+                    AuthenticationDetailsDisabled();
             }
         }
 
@@ -766,10 +766,10 @@ namespace Torritix.RALTARIO.ViewModels.Base
             // Details are enabled only when authentication is on; when it is off,
             // UseAuthenticationIsEnabled is left unchanged.
             if (UseAuthentication)
-                CustomerDetailsEnabled();
+                AuthenticationDetailsEnabled();
         }
 
-        private void CustomerDetailsEnabled()
+        private void AuthenticationDetailsEnabled()
         {
             UseAuthenticationIsEnabled = !UseDefaultProxy && UseDefaultProxyEnabled;
             EnableShowPassword(false);
@@ -782,13 +782,13 @@ namespace Torritix.RALTARIO.ViewModels.Base
             ServerEnabled = !UseDefaultProxy;
             PortEnabled = !UseDefaultProxy;
             UseAuthenticationEnabled = !UseDefaultProxy;
-            CustomerDetailsDisabled();
+            AuthenticationDetailsDisabled();
             MandatoryServerTextIsEnabled = !UseDefaultProxy;
             ValidateServerIsEnabled = !UseDefaultProxy;
             ValidatePortIsEnabled = !UseDefaultProxy;
         }
 
-        private void CustomerDetailsDisabled()
+        private void AuthenticationDetailsDisabled()
         {
             // With authentication off this is always false; it stays true only while a custom
             // proxy with authentication is in use.
