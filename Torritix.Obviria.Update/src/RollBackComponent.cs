@@ -127,8 +127,8 @@ namespace Torritix.Obviria.Update
                         Logger.Warn(string.Format("{0} does not exist.", id));
                         return false;
                     }
-                    ISVComponent o1 = locks.Find((o) => { return o.Id == id; });
-                    locks.Remove(o1);
+                    ISVComponent isvLock = locks.Find((o) => { return o.Id == id; });
+                    locks.Remove(isvLock);
                     ServiceCfg.IgnoreList.IsvLocksJson = serializeJSON<List<ISVComponent>>(locks);
                 }
                 return true;
@@ -173,12 +173,12 @@ namespace Torritix.Obviria.Update
                 {
                     lock (_installedUpdatesLock)
                     {
-                        ConfigValue<string> iur = ServiceCfg.IgnoreList.InstalledUpdateJson;
-                        if (string.IsNullOrEmpty((string)iur))
+                        ConfigValue<string> installRecords = ServiceCfg.IgnoreList.InstalledUpdateJson;
+                        if (string.IsNullOrEmpty((string)installRecords))
                         {
                             return new List<InstallRecord>();
                         }
-                        return deserializeJSON<List<InstallRecord>>((string)iur);
+                        return deserializeJSON<List<InstallRecord>>((string)installRecords);
                     }
                 }
                 catch (Exception e)
