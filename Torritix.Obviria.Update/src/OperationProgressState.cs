@@ -151,14 +151,14 @@ namespace Torritix.Obviria.Update
              return new Accessor(this);
         }
 
-        public OperationProgress ToOperationProgress(Guid opearionId, string owner, string invocationName,
+        public OperationProgress ToOperationProgress(Guid operationId, string owner, string invocationName,
                                                      bool isCancellationRequested, bool isFaulted, bool isCanceled, bool isCompleted, Exception exception)
         {
             // The lock is re-entrant, so this also works on a thread already inside an Access
             // scope.
             lock (_AccessSync)
             {
-                return new OperationProgress(opearionId, owner, invocationName, ItemName, BytesDownloaded, TotalBytesToDownload,
+                return new OperationProgress(operationId, owner, invocationName, ItemName, BytesDownloaded, TotalBytesToDownload,
                                              CurrentItem, TotalItem, Stage, StageCompletion, Completion, 
                                              isCancellationRequested, isFaulted, isCanceled, isCompleted, exception);
             }
